@@ -57,5 +57,14 @@ namespace LightGreen.Core
                 + ": "
                 + GameManager.RichTextNoParse(text);
         }
+
+        // How long, in seconds, the chat keeps a posted line before it has
+        // faded: the chat UI's own message duration. Asked only after a line
+        // was posted, so the chat is there.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal static float FadeDuration()
+        {
+            return TextChatUi.Instance.messageDuration;
+        }
     }
 }

@@ -269,6 +269,184 @@ namespace LightGreen.Presets
         public TimePreset[] times = Array.Empty<TimePreset>();
     }
 
+    /// <summary>
+    /// The looks as JSON on disk: presets.json lets them be tuned without
+    /// rebuilding. The file is written from the defaults on first run and
+    /// re-read when it changes while the game runs. Anything a preset
+    /// leaves out falls back to its entry by name in the defaults.
+    /// </summary>
+    internal static class PresetStore
+    {
+        /// <summary>
+        /// Starts at the defaults, so lookups work before Load and after a failed one.
+        /// </summary>
+        private static PresetFile _file = DefaultPresets.Create();
+        private static JsonFile _disk;
+        // Set when the file has neither biomes nor times: the shape
+        // LightGreen 0.1.1 and earlier wrote.
+        private static bool _fileWasEmpty;
+        private static ManualLogSource _log;
+        /// <summary>
+        /// Lookup tables indexed by enum value. Null means rebuild on the next lookup, so every
+        /// change of _file must null both.
+        /// </summary>
+        private static BiomePreset[] _byBiome;
+        private static TimePreset[] _byTime;
+
+        internal static event Action Reloaded;
+
+        internal static string FilePath =>
+            Path.Combine(Paths.ConfigPath, "LightGreen.presets.json");
+
+        /// <summary>
+        /// Writes the defaults if the file is missing, reads it, and upgrades old files. On any
+        /// exception the built-in presets are used and the file is left as it is.
+        /// </summary>
+        internal static void Load(ManualLogSource log)
+        {
+            _log = log;
+            try
+            {
+                if (!Disk.Exists)
+                {
+                    Disk.Write(DefaultPresets.Create());
+                    _log.LogInfo("Wrote the default presets to " + FilePath +
+                        ". Edit it while the game runs to tune the looks.");
+                }
+                Read();
+                // A version-less file is LightGreen's own from before
+                // versioning: its looks were this build's defaults, so
+                // rewriting them costs nothing. A file at an older version
+                // was someone's tuning against older dials, so it keeps a
+                // .bak.
+                if (_file.version < DefaultPresets.Version || _fileWasEmpty)
+                {
+                    // The backup is taken before the overwrite so the old tuning stays
+                    // recoverable. Reading again makes _file reflect the rewritten file.
+                    string saved = Disk.Backup(_file.version);
+                    Disk.Write(DefaultPresets.Create());
+                    Read();
+                    _log.LogInfo(_fileWasEmpty
+                        ? "Wrote the full presets to " + FilePath + ": LightGreen 0.1.1 and earlier saved only the version number there. The old file is at " + saved + "."
+                        : string.Format("Updated the presets to LightGreen's new defaults (version {0}). Your previous file is at {1}.",
+                            DefaultPresets.Version, saved));
+                }
+            }
+            catch (Exception e)
+            {
+                _file = DefaultPresets.Create();
+                // Without this, lookups would keep entries from the file that failed.
+                _byBiome = null;
+                _byTime = null;
+                _log.LogError("Couldn't read " + FilePath +
+                    " (" + e.Message + "); using the built-in presets.");
+            }
+        }
+
+        /// <summary>
+        /// Reloaded fires only after a successful Read. On failure the previous presets and tables
+        /// stay, because Read assigns _file only at its end.
+        /// </summary>
+        internal static void Poll()
+        {
+            if (!Disk.Edited()) return;
+            try { Read(); _log.LogInfo("Presets reloaded."); Reloaded?.Invoke(); }
+            catch (Exception e)
+            {
+                Disk.Seen();
+                _log.LogError("Couldn't reload the presets (" + e.Message +
+                    "); keeping the previous ones.");
+            }
+        }
+
+        /// <summary>
+        /// Created on first use, so Paths.ConfigPath is read only then.
+        /// </summary>
+        private static JsonFile Disk => _disk ??= new JsonFile(FilePath);
+
+        // Any entry the file leaves out (including whole sections and new
+        // presets a build adds) falls back to its entry in the defaults.
+        private static void Read()
+        {
+            // The raw tree is checked as well, because after conversion an absent section and an
+            // empty one look alike.
+            object tree = Disk.Read();
+            PresetFile file = (PresetFile)Core.Json.FromTree(typeof(PresetFile), tree, "");
+            _fileWasEmpty = !Core.Json.HasKey(tree, nameof(PresetFile.biomes))
+                            && !Core.Json.HasKey(tree, nameof(PresetFile.times));
+
+            PresetFile fallback = DefaultPresets.Create();
+            // Entries from the file come first and win. A default is added only when no file entry
+            // has its name, ignoring case. Example: a file with only Snow gets the other six
+            // default biomes appended. Duplicates in the file stay, and Index takes the first.
+            var biomes = new List<BiomePreset>(file.biomes ?? Array.Empty<BiomePreset>());
+            foreach (var fb in fallback.biomes)
+                if (!biomes.Any(x => string.Equals(x.biome, fb.biome,
+                        StringComparison.OrdinalIgnoreCase)))
+                    biomes.Add(fb);
+            var times = new List<TimePreset>(file.times ?? Array.Empty<TimePreset>());
+            foreach (var ft in fallback.times)
+                if (!times.Any(x => string.Equals(x.name, ft.name,
+                        StringComparison.OrdinalIgnoreCase)))
+                    times.Add(ft);
+            file.biomes = biomes.ToArray();
+            file.times = times.ToArray();
+
+            // Swapped in only once the whole merge has succeeded. The tables are nulled so the
+            // next lookup rebuilds them.
+            _file = file;
+            _byBiome = null;
+            _byTime = null;
+        }
+
+        internal static BiomePreset ForBiome(Core.Biome biome)
+        {
+            if (_byBiome == null) Index();
+            int i = (int)biome;
+            // Values outside the table fall back to slot 0.
+            return i >= 0 && i < _byBiome.Length ? _byBiome[i] : _byBiome[0];
+        }
+
+        internal static TimePreset ForTime(TimeOfDay time)
+        {
+            if (_byTime == null) Index();
+            int i = (int)time;
+            return i >= 0 && i < _byTime.Length ? _byTime[i] : _byTime[0];
+        }
+
+        /// <summary>
+        /// Each table is sized to the largest enum value plus one, so a lookup is a plain index. A
+        /// biome with no entry, Biome.None included unless the file names it, gets the Unknown
+        /// entry. If that entry is also missing, it gets a fresh BiomePreset. For duplicate names
+        /// the first match wins.
+        /// </summary>
+        private static void Index()
+        {
+            var unknown = _file.biomes.FirstOrDefault(
+                b => string.Equals(b.biome, nameof(Core.Biome.Unknown),
+                    StringComparison.OrdinalIgnoreCase)) ?? new BiomePreset();
+
+            var biomes = (Core.Biome[])Enum.GetValues(typeof(Core.Biome));
+            _byBiome = new BiomePreset[biomes.Max(b => (int)b) + 1];
+            foreach (var b in biomes)
+            {
+                string name = b.ToString();
+                _byBiome[(int)b] = _file.biomes.FirstOrDefault(
+                    x => string.Equals(x.biome, name, StringComparison.OrdinalIgnoreCase)) ?? unknown;
+            }
+
+            var times = (TimeOfDay[])Enum.GetValues(typeof(TimeOfDay));
+            _byTime = new TimePreset[times.Max(t => (int)t) + 1];
+            foreach (var t in times)
+            {
+                string name = t.ToString();
+                _byTime[(int)t] = _file.times.FirstOrDefault(
+                        x => string.Equals(x.name, name, StringComparison.OrdinalIgnoreCase))
+                    ?? new TimePreset { name = name };
+            }
+        }
+    }
+
     /// <summary>The photo filters: the list in the JSON file plus the user's .cube LUTs in the filters
     /// folder, reloaded when either changes.</summary>
     internal static class FilterStore

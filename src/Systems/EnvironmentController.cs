@@ -368,6 +368,49 @@ namespace LightGreen.Systems
             Settings.Time.Value = (TimeOfDay)next;
         }
 
+        // The preset's sun, or once it has set its moon, on the stock sun's bearing; sunWeight turns
+        // the hole's own sun toward it. Then the weather dims and cools it and LightScale brightens it.
+        private void ApplySun()
+        {
+            TimePreset p = Current;
+            // With no sun only the brightness follows, and Darkness then reads as full night.
+            if (_sun == null) { SetBrightness(Darkness); return; }
+            Vector3 stockForward = _stockSunRotation * Vector3.forward;
+            float bearing = Mathf.Atan2(stockForward.x, stockForward.z) * Mathf.Rad2Deg;
+            // A light shines along its forward axis, so a sun e degrees up is pitched down by e.
+            Quaternion sunRotation = Quaternion.Euler(p.sunElevation, bearing, 0f);
+            Quaternion moonRotation = Quaternion.Euler(p.moonElevation, bearing, 0f);
+            PresetSunDirection = -(sunRotation * Vector3.forward);
+            MoonDirection = -(moonRotation * Vector3.forward);
+            float weight = Mathf.Clamp01(p.sunWeight);
+            bool moon = p.sunElevation < 0f;
+            // The sun fades out over the last HorizonFade degrees above the horizon and the moon in
+            // over the same below, so the light swaps at nothing. For example, Sunset at 2.5° keeps
+            // 0.83 of the sun, and BlueHour at -6° has the whole moon.
+            float fade = Mathf.Clamp01(Mathf.Abs(p.sunElevation) / HorizonFade);
+            Quaternion rotation = Quaternion.Slerp(_stockSunRotation, moon ? moonRotation : sunRotation, weight);
+            SunElevation = Mathf.Lerp(90f - Vector3.Angle(stockForward, Vector3.down), p.sunElevation, weight);
+            SunDirection = -(rotation * Vector3.forward);
+            // At weight 0 the hole's sun stays as it is, times the preset's sunIntensity.
+            _clearSunColor = Color.Lerp(_stockSunColor, moon ? p.moonColor : p.sunColor, weight);
+            _clearSunIntensity = _stockSunIntensity * Mathf.Lerp(p.sunIntensity, (moon ? p.moonIntensity : p.sunIntensity) * fade, weight);
+            // Darkness reads the clear values once the sun counts as changed, so the brightness
+            // is taken from the sun before the weather and the light scale.
+            _sunChanged = true;
+            SetBrightness(Darkness);
+            // Snow and mist share the overcast between them, as the sky and fog do. For example,
+            // full rain keeps 0.45 of the sun and full snow 0.85.
+            float snow = Snowy, mist = Misty;
+            float plain = 1f - Mathf.Clamp01(snow + mist);
+            float dim = Mathf.Lerp(1f, OvercastSun * plain + SnowSun * snow + MistSun * mist, Overcast);
+            // SceneDarkness divides this back out of the live light.
+            _sunScaleApplied = dim * LightScale;
+            SunColor = _clearSunColor * Color.Lerp(Color.white, SnowSunTint, Overcast * snow);
+            _sun.transform.rotation = rotation;
+            _sun.color = SunColor;
+            _sun.intensity = _clearSunIntensity * _sunScaleApplied;
+        }
+
         private void RestoreSun()
         {
             // Only a sun that this controller changed is written back. Resetting the applied scale

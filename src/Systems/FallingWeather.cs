@@ -4,6 +4,7 @@
  * subclass's target, tints the particles by the scene's darkness at full alpha, creates the layer
  * on first use and updates it around the game camera. It logs once each time the layer starts.
  */
+using LightGreen.Core;
 using Mirror;
 using UnityEngine;
 

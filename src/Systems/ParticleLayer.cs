@@ -380,7 +380,17 @@ namespace LightGreen.Systems
         private const string BaseColor = "_BaseColor";
 
         private static Material _source;
+        private static Texture2D _softDot;
         private static bool _loggedSource;
+
+        /// <summary>Destroys the shared material and soft dot; the next layer makes them anew.</summary>
+        internal static void DestroyShared()
+        {
+            if (_source != null) Object.Destroy(_source);
+            if (_softDot != null) Object.Destroy(_softDot);
+            _source = null;
+            _softDot = null;
+        }
 
         // The game's own, found in the live resources - a scene's
         // materials load with the scene, so this is checked on first
@@ -418,7 +428,7 @@ namespace LightGreen.Systems
             _source.SetFloat("_ZWrite", 0f);
             // 3000 is Unity's transparent queue, drawn after opaque geometry.
             _source.renderQueue = 3000;
-            _source.SetTexture(BaseMap, SoftDot());
+            _source.SetTexture(BaseMap, _softDot = SoftDot());
             Log("URP's particle shader with a soft dot (the game's particle material wasn't found)");
             return _source;
         }

@@ -14,12 +14,11 @@ namespace LightGreen.Systems
         internal Rain(EnvironmentController environment)
             : base(environment, WeatherKind.Rain, "rain")
         {
-            Layer = MakeLayer();
         }
 
         public override string Name { get { return "Rain"; } }
 
-        private static ParticleLayer MakeLayer()
+        protected override ParticleLayer CreateLayer()
         {
             return new ParticleLayer("LightGreen rain",
                 new ParticleLayer.Spec
