@@ -103,6 +103,8 @@ namespace LightGreen.Host
                 case "wait":
                     Wait(float.Parse(rest, CultureInfo.InvariantCulture));
                     return true;
+                case "show":
+                    return Show.Print(rest);
                 default:
                     if (GameEvent.Run(verb, rest)) { Frame(); return true; }
                     if (TryKeys(line, out Key[] keys)) { Frame(keys); return true; }
