@@ -305,6 +305,8 @@ namespace LightGreen.Presets
         internal static void Load(ManualLogSource log)
         {
             _log = log;
+            // A plugin started again in the same process looks up Paths.ConfigPath afresh.
+            _disk = null;
             try
             {
                 if (!Disk.Exists)
@@ -779,6 +781,7 @@ namespace LightGreen.Presets
             _readingEntry = null;
             _readingTask = null;
             _folderCheck = null;
+            _disk = null;
             _names.Clear();
             _entries.Clear();
             _folderFingerprint = "";

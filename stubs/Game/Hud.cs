@@ -153,6 +153,9 @@ public class WorldspaceIconUi : MonoBehaviour
     /// <summary>The marker's late update (patched).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPostPostLateBUpdate() { }
+
+    // The game updates the marker once a frame.
+    private void LateUpdate() => OnPostPostLateBUpdate();
 }
 
 /// <summary>A player's name tag.</summary>
@@ -170,6 +173,9 @@ public class NameTagUi : MonoBehaviour
         [MethodImpl(MethodImplOptions.NoInlining)]
         void UpdateSize() => transform.localScale = Vector3.one * size;
     }
+
+    // The game updates the tag once a frame.
+    private void LateUpdate() => OnPostPostLateBUpdate();
 }
 
 /// <summary>A word that pops up in the world.</summary>
@@ -181,4 +187,7 @@ public class TextPopupUi : MonoBehaviour
     /// <summary>Sets the word's size (patched).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSize() => transform.localScale = Vector3.one * size;
+
+    // The game sizes the word once a frame.
+    private void LateUpdate() => UpdateSize();
 }

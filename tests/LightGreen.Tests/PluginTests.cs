@@ -41,7 +41,7 @@ public class PluginTests
         Assert.False(HudScaler.Active);
 
         run.Run("Shift+F8", "Shift+F8");
-        Assert.EndsWith("on (ToggleKey with Shift)", LogLines(run).Last());
+        Assert.EndsWith("on (ToggleKey with Shift)", LogLines(run).Last(l => l.Contains("ToggleKey")));
         Assert.True(HudScaler.Active);
     }
 
@@ -52,11 +52,11 @@ public class PluginTests
         Settings.HudKey.Value = Key.F7;
 
         run.Run("F7");
-        Assert.EndsWith("on, no HUD (HudKey)", LogLines(run).Last());
+        Assert.EndsWith("on, no HUD (HudKey)", LogLines(run).Last(l => l.Contains("HudKey")));
         Assert.True(HudScaler.HideAll);
 
         run.Run("F7");
-        Assert.EndsWith("on (HudKey)", LogLines(run).Last());
+        Assert.EndsWith("] on (HudKey)", LogLines(run).Last(l => l.Contains("HudKey")));
         Assert.False(HudScaler.HideAll);
     }
 

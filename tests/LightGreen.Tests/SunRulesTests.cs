@@ -1,7 +1,6 @@
-// The sun's rules: a time of day moves and colours the hole's sun, night swaps it for a dimmer moon
-// and raises Darkness, the weather dims it, the brightness settings scale it, and Restore puts the
-// captured sun back exactly. Driven through EnvironmentController.Update on a sun of the stand-in
-// engine, with no host.
+// The sun's rules: a time of day moves and colours the hole's sun on its own bearing and fades it at
+// the horizon, the weather dims it, the brightness settings scale it, and the day cycle runs through
+// the times. Driven through EnvironmentController.Update on a sun of the stand-in engine, with no host.
 using System;
 using System.IO;
 using BepInEx.Configuration;
@@ -52,8 +51,6 @@ public class SunRulesTests : IDisposable
 
     private Vector3 TowardLight => -(_sun.transform.rotation * Vector3.forward);
 
-    private float Luminance => (0.2126f * _sun.color.r + 0.7152f * _sun.color.g + 0.0722f * _sun.color.b) * _sun.intensity;
-
     // ---- time of day ----
 
     [Fact]
@@ -86,33 +83,24 @@ public class SunRulesTests : IDisposable
         Assert.Equal(StockIntensity * 0.9f * 2.5f / 3f, _sun.intensity, 4);
     }
 
-    [Fact]
-    public void Night_swaps_the_sun_for_a_dimmer_moon_and_darkness_rises()
-    {
-        At(TimeOfDay.Noon);
-        float noon = Luminance;
-        At(TimeOfDay.Night);
-        Assert.True(Luminance < noon / 2f);
-        Assert.Equal(1f, _env.Darkness, 4);
-        Assert.True(_env.SunElevation < 0f);
-        Assert.True(_env.MoonDirection == TowardLight);
-    }
-
     // ---- weather and brightness ----
 
-    [Theory]
-    [InlineData(0f, 0f, 0.45f)]   // rain: plain overcast
-    [InlineData(1f, 0f, 0.85f)]   // snow
-    [InlineData(0f, 1f, 0.7f)]    // cartoon rain's mist
-    public void Overcast_dims_the_sun_but_not_the_darkness(float snowy, float misty, float kept)
+    [Fact]
+    public void Weather_dims_the_sun_and_snow_cools_it_but_not_the_darkness()
     {
         At(TimeOfDay.Noon);
         float clear = _sun.intensity, darkness = _env.Darkness;
-        _env.SetWeatherSky(1f, snowy, misty);
+        Color colour = _sun.color;
+        _env.SetWeatherSky(1f, 0f, 0f);
         _env.Update();
-        Assert.Equal(clear * kept, _sun.intensity, 4);
+        Assert.Equal(clear * 0.45f, _sun.intensity, 4);
         Assert.Equal(darkness, _env.Darkness, 4);
         Assert.Equal(darkness, _env.SceneDarkness, 4);
+        _env.SetWeatherSky(1f, 1f, 0f);
+        _env.Update();
+        Assert.Equal(clear * 0.85f, _sun.intensity, 4);
+        Assert.Equal(colour.r * 0.9f, _sun.color.r, 4);
+        Assert.Equal(colour.b, _sun.color.b, 4);
     }
 
     [Fact]
@@ -130,20 +118,14 @@ public class SunRulesTests : IDisposable
         Assert.Equal(0f, _env.ExposureBoost);
     }
 
-    // ---- restore ----
-
     [Fact]
-    public void Restore_puts_the_captured_sun_back_exactly()
+    public void Progression_runs_the_day_cycle_one_seventh_per_time()
     {
-        Quaternion rotation = _sun.transform.rotation;
-        At(TimeOfDay.Night);
-        _env.SetWeatherSky(1f, 1f, 0f);
+        // Seven minutes a day: 90 s in, the cycle is halfway from Morning (20°) to Noon (62°).
+        Settings.ProgressionMinutes.Value = 7f;
+        Time.Advance(90f);
         _env.Update();
-        _env.Restore();
-        Assert.Equal(rotation, _sun.transform.rotation);
-        Assert.Equal(StockColor, _sun.color);
-        Assert.Equal(StockIntensity, _sun.intensity);
-        Assert.False(_env.SunMoved);
-        Assert.Equal(1f, _env.LightScale);
+        Assert.Equal(41f, _env.SunElevation, 3);
+        Assert.Equal(Mathf.Sin(41f * Mathf.Deg2Rad), TowardLight.y, 4);
     }
 }

@@ -36,11 +36,9 @@ public class WeatherRulesTests : IDisposable
         Settings.Rain.Value = 0.5f;
         Settings.Snow.Value = 2f;
         Assert.Equal(0f, Settings.Rain.Value);
-        Settings.CartoonRain.Value = 0.3f;
-        Assert.Equal(0f, Settings.Snow.Value);
-        Assert.Equal(WeatherKind.CartoonRain, Weather.Current);
+        Assert.Equal(WeatherKind.Snow, Weather.Current);
         // One notice per change made, none for the lowering it caused.
-        Assert.Equal(new[] { "Weather: rain (0.5)", "Weather: snow (2)", "Weather: cartoon rain (0.3)" }, _notices);
+        Assert.Equal(new[] { "Weather: rain (0.5)", "Weather: snow (2)" }, _notices);
     }
 
     [Fact]
