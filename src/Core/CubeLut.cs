@@ -62,16 +62,7 @@ internal sealed class CubeLut
             {
                 if (size == 0) throw Bad(lineNumber, "colour values come before LUT_3D_SIZE");
                 if (!ReadThree(text, values)) throw Bad(lineNumber, "expected three numbers (r g b), found \"" + Shorten(text) + "\"");
-                if (rows < expected)
-                {
-                    // The table grows as rows arrive, so a file that only claims a big size
-                    // costs no more memory than the rows it holds.
-                    long at = rows * 3;
-                    if (at + 3 > table.Length) Array.Resize(ref table, (int)Math.Min(expected * 3, (long)table.Length * 2));
-                    table[at] = values[0];
-                    table[at + 1] = values[1];
-                    table[at + 2] = values[2];
-                }
+                if (rows < expected) Array.Copy(values, 0, table, rows * 3, 3);
                 rows++;
                 continue;
             }
@@ -84,8 +75,7 @@ internal sealed class CubeLut
                     if (!int.TryParse(rest, NumberStyles.None, CultureInfo.InvariantCulture, out size) || size < MinSize || size > MaxSize)
                         throw Bad(lineNumber, "LUT_3D_SIZE has to be a whole number from " + MinSize + " to " + MaxSize + ", not \"" + Shorten(rest) + "\"");
                     expected = (long)size * size * size;
-                    // 4096 points to start with, a 16³ table.
-                    table = new float[(int)Math.Min(expected, 4096) * 3];
+                    table = new float[expected * 3];
                     break;
                 case "LUT_1D_SIZE":
                     throw Bad(lineNumber, "this is a 1D table (LUT_1D_SIZE); only 3D tables (LUT_3D_SIZE) can be used");

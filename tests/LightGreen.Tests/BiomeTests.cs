@@ -6,6 +6,7 @@ using LightGreen.Core;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
@@ -16,12 +17,12 @@ public class BiomeTests
     {
         using var run = new HostRun();
         Settings.Hud[(int)HudPart.SpeedBoost].Value = 50;
-        run.Run("load Assets/Scenes/Holes/Forest/Forest 1.unity");
+        run.Run(Forest);
         var probe = new Probe();
         ((FeatureHost)typeof(Plugin).GetField("_features", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(run.Host.Plugin)).Add(probe);
 
         // Leaving the forest for the snow: None in between, as the old scene unloads first.
-        run.Run("load Assets/Scenes/Holes/Snow/Snow 1.unity", "wait 7");
+        run.Run(Snow, "wait 7");
         Assert.Contains("Biome: Snow.", run.Output);
         Assert.Equal(2, probe.Biomes);
 

@@ -5,13 +5,12 @@ using System.IO;
 using System.Linq;
 using LightGreen.Presets;
 using Xunit;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
 public class ConfigFileTests
 {
-    private const string Forest = "load Assets/Scenes/Holes/Forest/Forest 1.unity";
-
     [Fact]
     public void A_burst_of_keys_is_saved_once_half_a_second_after_the_last()
     {

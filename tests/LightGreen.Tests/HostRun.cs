@@ -10,6 +10,11 @@ namespace LightGreen.Tests;
 
 public sealed class HostRun : IDisposable
 {
+    public const string Forest = "load Assets/Scenes/Holes/Forest/Forest 1.unity";
+    public const string City = "load Assets/Scenes/Holes/City/City 1.unity";
+    public const string Snow = "load Assets/Scenes/Holes/Snow/Snow 1.unity";
+    public const string Menu = "load Assets/Scenes/Menu.unity";
+
     private readonly StringWriter _output = new StringWriter();
     private readonly TextWriter _console = Console.Out;
 

@@ -4,6 +4,7 @@ using LightGreen.Core;
 using LightGreen.Systems;
 using UnityEngine;
 using Xunit;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
@@ -15,7 +16,7 @@ public class HudTests
         using var run = new HostRun();
         foreach (var (part, size) in new[] { (HudPart.Chat, 50), (HudPart.NameTags, 0), (HudPart.HoleMarker, 70), (HudPart.PopupText, 40) })
             Settings.Hud[(int)part].Value = size;
-        run.Run("load Assets/Scenes/Holes/Forest/Forest 1.unity", "wait 0.5");
+        run.Run(Forest, "wait 0.5");
         Transform chat = TextChatUi.Instance.transform, board = Scoreboard.Instance.transform;
         Transform tag = Object.FindAnyObjectByType<NameTagUi>().transform, word = Object.FindAnyObjectByType<TextPopupUi>().transform;
         Transform hole = Object.FindObjectsByType<WorldspaceIconUi>(FindObjectsSortMode.None).Single(m => m.name == "Hole Marker").transform;

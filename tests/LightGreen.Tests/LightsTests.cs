@@ -10,15 +10,12 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Xunit;
 using Object = UnityEngine.Object;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
 public class LightsTests
 {
-    private const string Forest = "load Assets/Scenes/Holes/Forest/Forest 1.unity";
-    private const string City = "load Assets/Scenes/Holes/City/City 1.unity";
-    private const string Snow = "load Assets/Scenes/Holes/Snow/Snow 1.unity";
-
     [Theory]
     [InlineData("effect FlameSmall", "wait 0.5", 1f, 0.58f, 0.28f)]
     [InlineData("effect fireball", "effect fireball end", 1f, 0.46f, 0.14f)]
@@ -132,7 +129,7 @@ public class LightsTests
     [Fact]
     public void Steps_in_snow_leave_prints_that_last_and_a_step_off_snow_puts_them_back()
     {
-        using var run = new HostRun().Run(Snow, "step");
+        using var run = new HostRun().Run(HostRun.Snow, "step");
         ParticleSystem print = Object.FindObjectsByType<ParticleSystem>(FindObjectsInactive.Include, FindObjectsSortMode.None)
             .First(p => p.name == "Print");
         Assert.Contains("Footprints: snow prints on this hole last 45 s (up to 300).", run.Output);

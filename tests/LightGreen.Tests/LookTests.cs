@@ -7,15 +7,12 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Xunit;
 using Object = UnityEngine.Object;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
 public class LookTests
 {
-    private const string Forest = "load Assets/Scenes/Holes/Forest/Forest 1.unity";
-    private const string Snow = "load Assets/Scenes/Holes/Snow/Snow 1.unity";
-    private const string Menu = "load Assets/Scenes/Menu.unity";
-
     [Fact]
     public void Volumes_grade_on_top_of_the_course_in_a_hole_and_switch_off_outside()
     {

@@ -3,13 +3,12 @@ using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
 public class NoticesTests
 {
-    private const string Forest = "load Assets/Scenes/Holes/Forest/Forest 1.unity";
-
     [Fact]
     public void Keys_within_the_delay_give_one_coloured_chat_line_each_after_it()
     {

@@ -12,6 +12,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Xunit;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
@@ -20,7 +21,7 @@ public class PhotoFilterTests
     [Fact]
     public void FilterKey_steps_the_filters_and_one_added_while_running_reaches_the_ColorLookup()
     {
-        using var run = new HostRun().Run("load Assets/Scenes/Holes/Forest/Forest 1.unity", "F11");
+        using var run = new HostRun().Run(Forest, "F11");
         Assert.Contains("Photo filter: Mono (FilterKey).", run.Output);
         Until(run, "Photo filter: Mono (32³ colour table).");
         Assert.True(Lookup().active);

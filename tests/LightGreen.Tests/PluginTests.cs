@@ -4,13 +4,12 @@ using System.Linq;
 using LightGreen.Systems;
 using UnityEngine.InputSystem;
 using Xunit;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
 public class PluginTests
 {
-    private const string Forest = "load Assets/Scenes/Holes/Forest/Forest 1.unity";
-
     [Fact]
     public void Start_binds_the_config_logs_each_hook_and_reads_the_file_back()
     {

@@ -8,13 +8,12 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Xunit;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
 public class PresetFilesTests
 {
-    private const string Snow = "load Assets/Scenes/Holes/Snow/Snow 1.unity";
-
     [Fact]
     public void Presets_file_is_written_read_back_and_an_edit_while_running_changes_the_look()
     {

@@ -5,6 +5,7 @@ using HarmonyLib;
 using LightGreen.Host;
 using UnityEngine;
 using Xunit;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
@@ -13,7 +14,7 @@ public class TeardownTests
     [Fact]
     public void Destroying_the_plugin_saves_restores_and_unpatches()
     {
-        using var run = new HostRun().Run("load Assets/Scenes/Holes/Forest/Forest 1.unity");
+        using var run = new HostRun().Run(Forest);
         Light sun = RenderSettings.sun;
 
         // The time key's save is still pending half a second later when the input ends.

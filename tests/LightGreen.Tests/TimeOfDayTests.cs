@@ -5,6 +5,7 @@ using LightGreen.Presets;
 using LightGreen.Systems;
 using UnityEngine;
 using Xunit;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
@@ -13,7 +14,7 @@ public class TimeOfDayTests
     [Fact]
     public void TimeKey_blends_the_sun_to_each_time_and_off_puts_the_holes_sun_back()
     {
-        using var run = new HostRun().Run("load Assets/Scenes/Holes/Forest/Forest 1.unity");
+        using var run = new HostRun().Run(Forest);
         Light sun = RenderSettings.sun;
         Color stockSky = RenderSettings.skybox.GetColor("_SkyColor");
         var environment = (EnvironmentController)typeof(Plugin)

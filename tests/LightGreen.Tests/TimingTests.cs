@@ -1,5 +1,6 @@
 // Job 23: General.TimingLog adds the long frames and the garbage collections to the ten-second timing report.
 using Xunit;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
@@ -10,7 +11,7 @@ public class TimingTests
     {
         using var run = new HostRun();
         Settings.TimingLog.Value = true;
-        run.Run("load Assets/Scenes/Holes/Forest/Forest 1.unity", "hitch 150", "wait 10");
+        run.Run(Forest, "hitch 150", "wait 10");
         Assert.Contains(run.Output.Split('\n'), line => line.Contains("Timing (last 10 s): ")
             && line.Contains(" long frame") && line.Contains(" garbage collection"));
     }

@@ -3,6 +3,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Xunit;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
@@ -11,7 +12,7 @@ public class VrTests
     [Fact]
     public void A_running_XR_display_is_logged_and_turns_ambient_occlusion_off_until_it_stops()
     {
-        using var run = new HostRun().Run("load Assets/Scenes/Holes/Forest/Forest 1.unity", "wait 0.2");
+        using var run = new HostRun().Run(Forest, "wait 0.2");
         Volume occlusion = Object.FindObjectsByType<Volume>(FindObjectsSortMode.None).Single(v => v.name == "LightGreen ambient occlusion");
         Assert.True(occlusion.enabled);
 

@@ -4,6 +4,7 @@ using LightGreen.Systems;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static LightGreen.Tests.HostRun;
 
 namespace LightGreen.Tests;
 
@@ -14,7 +15,7 @@ public class WeatherTests
     [Fact]
     public void RainKey_steps_the_weathers_each_falling_around_the_camera_with_the_wind()
     {
-        using var run = new HostRun().Run("load Assets/Scenes/Holes/Forest/Forest 1.unity", "F10", "camera 100 5 40", "wait 2");
+        using var run = new HostRun().Run(Forest, "F10", "camera 100 5 40", "wait 2");
         Assert.Matches(@"Weather: rain \([\d.]+\) \(RainKey\)\.", run.Output);
         AssertFalling("LightGreen rain");
         ParticleSystem near = Systems("LightGreen rain")[0];
