@@ -47,7 +47,6 @@ namespace UnityEngine
         private static Texture2D _white;
         private Color[] _pixels;
         private bool _readable = true;
-        private readonly bool _linear;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
@@ -60,7 +59,6 @@ namespace UnityEngine
             this.height = height;
             format = textureFormat;
             mipmapCount = mipChain ? (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) + 1 : 1;
-            _linear = linear;
             // A new texture's pixels start out cleared.
             _pixels = new Color[width * height];
         }
@@ -81,7 +79,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; }
         public int mipmapCount { get; }
-        public bool isDataSRGB => !_linear;
         public override bool isReadable => _readable;
 
         private void CheckReadable()
@@ -111,25 +108,10 @@ namespace UnityEngine
             return _pixels[Index(x, y)];
         }
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x < 0 || y < 0 || x >= width || y >= height) return;
-            _pixels[y * width + x] = color;
-        }
-
         public Color[] GetPixels()
         {
             CheckReadable();
             return (Color[])_pixels.Clone();
-        }
-
-        public Color32[] GetPixels32()
-        {
-            CheckReadable();
-            var result = new Color32[_pixels.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = _pixels[i];
-            return result;
         }
 
         public void SetPixels(Color[] colors)

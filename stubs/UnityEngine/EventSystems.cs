@@ -7,12 +7,8 @@ namespace UnityEngine.EventSystems
 
     public class EventSystem : UIBehaviour
     {
-        GameObject m_CurrentSelected;
-
         public static EventSystem current { get; set; }
 
-        public GameObject currentSelectedGameObject => m_CurrentSelected;
-
-        public void SetSelectedGameObject(GameObject selected) => m_CurrentSelected = selected;
+        public GameObject currentSelectedGameObject { get; set; }
     }
 }

@@ -92,12 +92,5 @@ namespace UnityEngine
             object o = StateObjects[controlID];
             return t.IsInstanceOfType(o) ? o : null;
         }
-
-        public static object GetStateObject(Type t, int controlID)
-        {
-            if (!StateObjects.TryGetValue(controlID, out object o) || !t.IsInstanceOfType(o))
-                StateObjects[controlID] = o = Activator.CreateInstance(t);
-            return o;
-        }
     }
 }

@@ -339,7 +339,6 @@ namespace UnityEngine
 
         public bool isPlaying { get; private set; }
         public bool isEmitting => isPlaying && _emission.enabled;
-        public bool isStopped => !isPlaying && _particles.Count == 0;
         public int particleCount => _particles.Count;
 
         // Playing, or still holding particles; with withChildren, any system below it too.

@@ -41,8 +41,6 @@ namespace UnityEngine.Rendering.RenderGraphModule
         public GraphicsFormat format;
         public string name;
         public bool clearBuffer;
-        public Color clearColor;
-
         public TextureDesc(int width, int height, bool dynamicResolution = false, bool xrReady = false) : this()
         {
             this.width = width;

@@ -223,11 +223,7 @@ namespace UnityEngine.Rendering.RendererUtils
 {
     public struct RendererList
     {
-        public static readonly RendererList nullRendererList = default;
-
         internal int handle;
-
-        public bool isValid => handle != 0;
     }
 }
 

@@ -10,7 +10,6 @@ namespace UnityEngine.Rendering
     {
         public bool isGlobal = true;
         public float weight = 1f;
-        public float blendDistance;
         public VolumeProfile sharedProfile;
 
         public float priority { get; set; }

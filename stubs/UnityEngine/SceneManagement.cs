@@ -28,8 +28,6 @@ namespace UnityEngine.SceneManagement
         public string path => Data?.Path ?? "";
         public string name => Data?.Name ?? "";
         public bool isLoaded => Data != null && Data.Loaded;
-        public int buildIndex => Data?.BuildIndex ?? -1;
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => Data != null;
 
         public GameObject[] GetRootGameObjects()
@@ -61,7 +59,6 @@ namespace UnityEngine.SceneManagement
             internal string Path;
             internal string Name;
             internal bool Loaded;
-            internal int BuildIndex = -1;
         }
 
         private static readonly Dictionary<int, SceneData> Scenes = new Dictionary<int, SceneData>();
@@ -77,7 +74,7 @@ namespace UnityEngine.SceneManagement
             Scenes[DontDestroyOnLoadHandle] = new SceneData { Path = "", Name = "DontDestroyOnLoad", Loaded = true };
             // Unity always has one scene open; before the host loads one it is an unsaved, empty scene.
             _active = _nextHandle++;
-            Scenes[_active] = new SceneData { Path = "", Name = "", Loaded = true, BuildIndex = 0 };
+            Scenes[_active] = new SceneData { Path = "", Name = "", Loaded = true };
             LoadedOrder.Add(_active);
         }
 
