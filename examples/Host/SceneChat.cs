@@ -1,21 +1,12 @@
-// The game's text chat in a hole: the TextChatUi singleton that LightGreen's notices are posted to,
-// and the UI settings (through GameManager) that colour the notice's tag.
-using UnityEngine;
+// The game's text chat in a hole: the UI settings (through GameManager) that colour the notice's tag,
+// and a look at the TextChatUi that LightGreen's notices are posted to.
 
 namespace LightGreen.Host
 {
     internal static class SceneChat
     {
-        internal static void Build()
-        {
-            GameManager.UiSettings ??= new UiSettings();
-            // The HUD's canvas may hold the chat already.
-            if (TextChatUi.HasInstance) return;
-            var chat = new GameObject("Text Chat", typeof(RectTransform)).AddComponent<TextChatUi>();
-            // Under the HUD canvas when the scene has one, as the game keeps it.
-            if (GameplayScreenspaceUiCanvas.HasInstance)
-                chat.transform.SetParent(GameplayScreenspaceUiCanvas.Instance.transform, false);
-        }
+        // The chat itself stands on the HUD's canvas, which SceneHud builds.
+        internal static void Build() => GameManager.UiSettings ??= new UiSettings();
 
         /// <summary>One line: whether the chat box is there and shown, at what size.</summary>
         internal static string Describe()

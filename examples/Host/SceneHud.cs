@@ -46,13 +46,8 @@ namespace LightGreen.Host
             Set(prompts, "world", world);
             Child("World Prompt", world);
 
-            // The chat, which SceneChat may have made already.
-            if (!TextChatUi.HasInstance) Piece<TextChatUi>(0f, 0.3f);
-            else if (TextChatUi.Instance.transform.parent != _canvas)
-            {
-                TextChatUi.Instance.transform.SetParent(_canvas, false);
-                Pieces.Add(TextChatUi.Instance.transform);
-            }
+            // The chat, whose UI settings SceneChat gives.
+            Piece<TextChatUi>(0f, 0.3f);
             Piece<InfoFeed>(1f, 1f);
             Piece<Scoreboard>(0.5f, 0.5f);
             Piece<VoiceChatIndicatorsHud>(0f, 0.6f);
