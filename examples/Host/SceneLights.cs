@@ -13,8 +13,6 @@ namespace LightGreen.Host
 {
     internal static class SceneLights
     {
-        private const string ToonShader = "Custom/ToonShader";
-
         /// <summary>Builds the objects while the hole's scene is the active one.</summary>
         internal static void Build(Scene scene)
         {
@@ -93,11 +91,7 @@ namespace LightGreen.Host
         /// <summary>A toon material with the emissive channel switched off, as the game's skins come.</summary>
         private static Material Toon(string name)
         {
-            Shader shader = Shader.Find(ToonShader) ?? Shader.Create(ToonShader,
-                ("_BaseColor", ShaderPropertyType.Color), ("_MainTex", ShaderPropertyType.Texture),
-                ("_EmissiveEnable", ShaderPropertyType.Float), ("_EmissiveColor", ShaderPropertyType.Color),
-                ("_EmissiveTex", ShaderPropertyType.Texture));
-            var material = new Material(shader) { name = name };
+            var material = new Material(SceneLook.Toon()) { name = name };
             material.SetColor("_BaseColor", Color.white);
             material.SetFloat("_EmissiveEnable", 0f);
             material.SetColor("_EmissiveColor", Color.black);

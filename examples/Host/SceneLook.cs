@@ -45,29 +45,36 @@ namespace LightGreen.Host
             var course = (Volume)AccessTools.Field(typeof(PostProcessingManager), "courseVolume").GetValue(PostProcessingManager.Instance);
             course.sharedProfile.Add<ColorAdjustments>().contrast.Override(10f);
 
-            _toon = MakeRenderer("Tree", "Custom/ToonShader",
+            _toon = MakeRenderer("Tree", Toon(),
                 ("_1st_ShadeColor", new Color(0.45f, 0.5f, 0.4f)), ("_2nd_ShadeColor", new Color(0.3f, 0.35f, 0.3f)));
-            _water = MakeRenderer("Pond", "Water 2.0",
+            _water = MakeRenderer("Pond", Shader.Create("Water 2.0",
+                ("_SpecularColor", ShaderPropertyType.Color), ("_Color", ShaderPropertyType.Color), ("_FresnelColor", ShaderPropertyType.Color)),
                 ("_SpecularColor", new Color(0.2f, 0.2f, 0.2f)), ("_Color", new Color(0.2f, 0.45f, 0.55f, 0.8f)),
                 ("_FresnelColor", new Color(0.5f, 0.7f, 0.8f)));
 
             var ground = new GameObject("Terrain");
-            _terrain = new Material(ShaderNamed("Terrain", ("_GlitterStrength", ShaderPropertyType.Float))) { name = "Terrain" };
+            _terrain = new Material(Shader.Create("Terrain", ("_GlitterStrength", ShaderPropertyType.Float))) { name = "Terrain" };
             _terrain.SetFloat("_GlitterStrength", 0.5f);
             ground.AddComponent<Terrain>().materialTemplate = _terrain;
-            ground.AddComponent<TerrainGrassRenderer>().material = new Material(ShaderNamed("Grass")) { name = "Grass" };
+            ground.AddComponent<TerrainGrassRenderer>().material = new Material(Shader.Create("Grass")) { name = "Grass" };
         }
 
-        private static Material MakeRenderer(string name, string shader, params (string property, Color value)[] colours)
+        /// <summary>The game's toon shader, with the shade colours MaterialTuner tunes and the emissive channel the glows switch on.</summary>
+        internal const string ToonShader = "Custom/ToonShader";
+
+        internal static Shader Toon() => Shader.Create(ToonShader,
+            ("_1st_ShadeColor", ShaderPropertyType.Color), ("_2nd_ShadeColor", ShaderPropertyType.Color),
+            ("_BaseColor", ShaderPropertyType.Color), ("_MainTex", ShaderPropertyType.Texture),
+            ("_EmissiveEnable", ShaderPropertyType.Float), ("_EmissiveColor", ShaderPropertyType.Color),
+            ("_EmissiveTex", ShaderPropertyType.Texture));
+
+        private static Material MakeRenderer(string name, Shader shader, params (string property, Color value)[] colours)
         {
-            var material = new Material(ShaderNamed(shader, colours.Select(c => (c.property, ShaderPropertyType.Color)).ToArray())) { name = name };
+            var material = new Material(shader) { name = name };
             foreach (var (property, value) in colours) material.SetColor(property, value);
             new GameObject(name).AddComponent<MeshRenderer>().sharedMaterial = material;
             return material;
         }
-
-        private static Shader ShaderNamed(string name, params (string, ShaderPropertyType)[] properties) =>
-            Shader.Find(name) ?? Shader.Create(name, properties);
 
         /// <summary>The terrain's grass readies its material and draws its batch, as it does each frame.</summary>
         internal static void DrawGrass()

@@ -12,7 +12,7 @@ namespace LightGreen.Host
 
         internal static void Build()
         {
-            Shader skyShader = Shader.Find("Skybox/Course Sky") ?? Shader.Create("Skybox/Course Sky",
+            Shader skyShader = Shader.Create("Skybox/Course Sky",
                 ("_SkyColor", ShaderPropertyType.Color), ("_HorizonColor", ShaderPropertyType.Color),
                 ("_SunGradientColor", ShaderPropertyType.Color), ("_Cutoff", ShaderPropertyType.Range),
                 ("_StarsExposure", ShaderPropertyType.Float), ("_SunSize", ShaderPropertyType.Range),
@@ -42,7 +42,7 @@ namespace LightGreen.Host
             WindManager.CurrentWindSpeed = 12f;
             Physics.groundHeight = 0f;
 
-            if (Shader.Find(ParticleShader) == null) Shader.Create(ParticleShader, ("_BaseMap", ShaderPropertyType.Texture),
+            Shader.Create(ParticleShader, ("_BaseMap", ShaderPropertyType.Texture),
                 ("_BaseColor", ShaderPropertyType.Color));
         }
     }

@@ -77,7 +77,7 @@ namespace LightGreen.Host
                     foreach (MeshRenderer r in Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None))
                     {
                         Material m = r.sharedMaterial;
-                        if (!m || !m.shader || m.shader.name != "Custom/ToonShader") continue;
+                        if (!m || !m.shader || m.shader.name != SceneLook.ToonShader) continue;
                         r.GetPropertyBlock(block);
                         Console.WriteLine($"[Host] {r.name} ({m.name}): emissive {(m.IsKeywordEnabled("_EMISSIVEENABLE_ON") ? "on" : "off")}, "
                             + $"colour {m.GetColor("_EmissiveColor")}" + (block.HasColor("_EmissiveColor") ? $", block colour {block.GetColor("_EmissiveColor")}" : ""));

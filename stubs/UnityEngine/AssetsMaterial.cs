@@ -18,10 +18,13 @@ namespace UnityEngine
 
         private Shader() { }
 
-        // Host hook: loads a shader as the game's assets would bring it, with its name and declared properties.
+        // Host hook: loads a shader as the game's assets would bring it, with its name and declared properties;
+        // assets load once, so a shader already loaded under that name is the one returned.
         public static Shader Create(string name, params (string name, ShaderPropertyType type)[] properties)
         {
-            var shader = new Shader { name = name };
+            Shader shader = Find(name);
+            if (shader != null) return shader;
+            shader = new Shader { name = name };
             foreach (var p in properties)
             {
                 shader._propertyNames.Add(p.name);
