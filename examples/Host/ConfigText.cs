@@ -12,7 +12,7 @@ namespace LightGreen.Host
         private static FileStream _held;
         private static DateTime _lastSeen;
 
-        private static string FilePath => Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
+        private static string FilePath => Path.Combine(Paths.ConfigPath, "com.lightgreen.cfg");
 
         /// <summary>"Section.Key = value": that line of the file gets the value, as a text editor would save it.</summary>
         internal static bool Edit(string assignment)
@@ -20,19 +20,34 @@ namespace LightGreen.Host
             int eq = assignment.IndexOf('=');
             int dot = assignment.IndexOf('.');
             if (eq < 0 || dot < 0 || dot > eq) return false;
-            string section = "[" + assignment.Substring(0, dot).Trim() + "]";
+            string section = assignment.Substring(0, dot).Trim();
             string key = assignment.Substring(dot + 1, eq - dot - 1).Trim();
             string value = assignment.Substring(eq + 1).Trim();
             string[] lines = File.ReadAllLines(FilePath);
+            int at = LineOf(lines, section, key);
+            if (at >= 0) lines[at] = key + " = " + value;
+            File.WriteAllLines(FilePath, lines);
+            return true;
+        }
+
+        /// <summary>The value of the line "Key = value" in [section], as the file holds it now; null where there is none.</summary>
+        internal static string Value(string section, string key)
+        {
+            string[] lines = File.ReadAllLines(FilePath);
+            int at = LineOf(lines, section, key);
+            return at < 0 ? null : lines[at].Substring(lines[at].IndexOf('=') + 1).Trim();
+        }
+
+        private static int LineOf(string[] lines, string section, string key)
+        {
             bool inSection = false;
             for (int i = 0; i < lines.Length; i++)
             {
                 string line = lines[i].Trim();
-                if (line.StartsWith("[")) inSection = line == section;
-                else if (inSection && line.StartsWith(key + " =")) lines[i] = key + " = " + value;
+                if (line.StartsWith("[")) inSection = line == "[" + section + "]";
+                else if (inSection && line.StartsWith(key + " =")) return i;
             }
-            File.WriteAllLines(FilePath, lines);
-            return true;
+            return -1;
         }
 
         /// <summary>Holds the file open, reading and writing, shared with no one (another program saving it, say); false lets it go.</summary>

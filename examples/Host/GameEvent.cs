@@ -22,6 +22,11 @@ namespace LightGreen.Host
                         v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture));
                     GameManager.Camera.transform.position = new UnityEngine.Vector3(at[0], at[1], at[2]);
                     return true;
+                case "chat":
+                    // The player opens the chat box to type in it, or closes it.
+                    if (argument != "open" && argument != "close") return false;
+                    TextChatUi.IsOpen = argument == "open";
+                    return true;
                 case "effect":
                     return SceneLights.Effect(argument);
                 case "lightning":

@@ -5,6 +5,7 @@
  * scene to load, a wait, or one of the game's events that the hooks follow.
  */
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -26,6 +27,12 @@ namespace LightGreen.Host
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
         private readonly GameObject _manager;
+        private readonly Stopwatch _clock = Stopwatch.StartNew();
+        private TimeSpan _lastFrame;
+
+        /// <summary>When set, each frame takes its step of real time, as in the game, so that the plugin's work on other
+        /// threads and at intervals keeps its pace; the tests leave it off and run frames at their own pace.</summary>
+        public bool KeepPace { get; set; }
 
         public Plugin Plugin { get; }
 
@@ -36,7 +43,7 @@ namespace LightGreen.Host
         {
             Application.productName = "Golf";
             Application.version = "1.5.0";
-            Application.unityVersion = Plugin.ExpectedUnity;
+            Application.unityVersion = "6000.3.27f2";
             string bepInEx = Path.Combine(Path.GetFullPath(gameFolder), "BepInEx");
             Paths.SetBepInExRoot(bepInEx);
             ConfigFolder = Paths.ConfigPath;
@@ -53,6 +60,9 @@ namespace LightGreen.Host
         /// <summary>Runs one frame, with the given keys held down during it.</summary>
         public void Frame(params Key[] keys)
         {
+            TimeSpan left = _lastFrame + TimeSpan.FromSeconds(Step) - _clock.Elapsed;
+            if (KeepPace && left > TimeSpan.Zero) System.Threading.Thread.Sleep(left);
+            _lastFrame = _clock.Elapsed;
             Time.Advance(Step);
             foreach (Key key in keys) Keyboard.current.Press(key);
             Send("Update");

@@ -8,7 +8,7 @@ namespace LightGreen.Host
     {
         public static int Main(string[] args)
         {
-            using var host = new GameHost(args.Length > 0 ? args[0] : "host-game");
+            using var host = new GameHost(args.Length > 0 ? args[0] : "host-game") { KeepPace = true };
             string line;
             while ((line = Console.ReadLine()) != null)
                 host.Run(line);

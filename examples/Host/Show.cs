@@ -95,14 +95,15 @@ namespace LightGreen.Host
                     }
                     return true;
                 case "filter":
-                    // The table in the ColorLookup of LightGreen's own volume: what it makes of pure red and of white.
+                    // The .cfg's filter, and the table in the ColorLookup of LightGreen's own volume: what it makes of pure red and of white.
+                    string filter = ConfigText.Value("Filters", "Filter");
                     UnityEngine.Rendering.Universal.ColorLookup lookup = null;
                     foreach (UnityEngine.Rendering.Volume volume in Object.FindObjectsByType<UnityEngine.Rendering.Volume>(FindObjectsSortMode.None))
                         if (volume.gameObject.name == "LightGreen volumes" && volume.sharedProfile.TryGet(out lookup)) break;
                     Console.WriteLine(lookup && lookup.active && lookup.texture.value is Texture2D table
-                        ? $"[Host] filter: {Settings.Filter.Value}, {table.width}x{table.height} table at {lookup.contribution.value:0.##}: "
+                        ? $"[Host] filter: {filter}, {table.width}x{table.height} table at {lookup.contribution.value:0.##}: "
                           + $"red gives {table.GetPixel(table.height - 1, 0)}, white {table.GetPixel(table.width - 1, table.height - 1)}"
-                        : $"[Host] filter: {Settings.Filter.Value}, no table in use");
+                        : $"[Host] filter: {filter}, no table in use");
                     return true;
                 case "hud":
                     Console.WriteLine("[Host] hud: " + SceneHud.Describe());

@@ -34,7 +34,7 @@ public class PluginTests
         Assert.True(HudScaler.Active);
 
         run.Run("F8", "wait 0.2");
-        Assert.Contains("HUD only", run.Output);
+        Assert.Contains("] HUD only", run.Output);
         run.Run("F8", "wait 0.2");
         Assert.Contains("] off", run.Output);
         Assert.False(HudScaler.Active);
@@ -42,6 +42,16 @@ public class PluginTests
         run.Run("Shift+F8", "Shift+F8");
         Assert.EndsWith("on (ToggleKey with Shift)", LogLines(run).Last(l => l.Contains("ToggleKey")));
         Assert.True(HudScaler.Active);
+    }
+
+    [Fact]
+    public void Keys_change_nothing_while_the_chat_is_open()
+    {
+        using var run = new HostRun().Run(Forest, "chat open", "F8", "wait 0.2");
+        Assert.DoesNotContain("] HUD only", run.Output);
+
+        run.Run("chat close", "F8", "wait 0.2");
+        Assert.Contains("] HUD only", run.Output);
     }
 
     [Fact]
