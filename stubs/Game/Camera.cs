@@ -5,7 +5,6 @@ using UnityEngine;
 public enum CameraModuleType
 {
     None,
-    Orbit,
     PhotoPause,
 }
 

@@ -21,18 +21,14 @@ public class GameManager : MonoBehaviour
 /// <summary>The colour slots text can be highlighted with.</summary>
 public enum TextHighlight
 {
-    None,
     Info,
 }
 
-/// <summary>The game's UI settings: the colour of each highlight slot.</summary>
+/// <summary>The game's UI settings: the chat colour of the Info highlight slot.</summary>
 [Serializable]
 public class UiSettings
 {
-    public string infoColorHex = "66CCFF";
-
-    public string ApplyColorTag(string text, TextHighlight highlight) =>
-        highlight == TextHighlight.Info ? "<color=#" + infoColorHex + ">" + text + "</color>" : text;
+    public string ApplyColorTag(string text, TextHighlight highlight) => "<color=#66CCFF>" + text + "</color>";
 }
 
 /// <summary>Every hole of every course, indexed by the global hole index.</summary>
@@ -113,8 +109,6 @@ public static class GameSettings
         public enum Quality
         {
             Off,
-            Low,
-            Medium,
             High,
         }
 

@@ -161,17 +161,14 @@ public class WorldspaceIconUi : MonoBehaviour
 /// <summary>A player's name tag.</summary>
 public class NameTagUi : MonoBehaviour
 {
-    /// <summary>The scale the name tag is drawn at.</summary>
-    public float size = 1f;
-
-    /// <summary>The tag's late update: sets its size through the local function UpdateSize (patched).</summary>
+    /// <summary>The tag's late update: sets its game size, one, through the local function UpdateSize (patched).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPostPostLateBUpdate()
     {
         UpdateSize();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void UpdateSize() => transform.localScale = Vector3.one * size;
+        void UpdateSize() => transform.localScale = Vector3.one;
     }
 
     // The game updates the tag once a frame.
@@ -181,12 +178,9 @@ public class NameTagUi : MonoBehaviour
 /// <summary>A word that pops up in the world.</summary>
 public class TextPopupUi : MonoBehaviour
 {
-    /// <summary>The scale the word is drawn at.</summary>
-    public float size = 1f;
-
-    /// <summary>Sets the word's size (patched).</summary>
+    /// <summary>Sets the word's game size, one (patched).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateSize() => transform.localScale = Vector3.one * size;
+    public void UpdateSize() => transform.localScale = Vector3.one;
 
     // The game sizes the word once a frame.
     private void LateUpdate() => UpdateSize();

@@ -13,9 +13,7 @@ public enum Team
 /// <summary>The ground layers of the terrain.</summary>
 public enum TerrainLayer
 {
-    None,
     Grass,
-    Sand,
     PermafrostSnow,
     Snow_1,
     Snow_2,
@@ -27,9 +25,6 @@ public class PlayerInfo : Mirror.NetworkBehaviour
 {
     public Team team;
 
-    /// <summary>Whether a smoke bomb hides this player from others.</summary>
-    public bool smokeBombInvisible;
-
     public PlayerMovement Movement { get; set; }
 
     /// <summary>The golf cart seat the player sits in; not valid when on foot.</summary>
@@ -37,7 +32,8 @@ public class PlayerInfo : Mirror.NetworkBehaviour
 
     public Team GetEffectiveTeam() => team;
 
-    public bool CanDetectSmokeBombInvisiblePlayer(PlayerInfo player) => player != null && !player.smokeBombInvisible;
+    /// <summary>No smoke bombs here: every player is seen.</summary>
+    public bool CanDetectSmokeBombInvisiblePlayer(PlayerInfo player) => player != null;
 }
 
 /// <summary>How a player moves, and the ground under them.</summary>

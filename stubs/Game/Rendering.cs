@@ -46,21 +46,16 @@ namespace HTraceAO.Rendering.Shared.Globals
 {
     public enum AmbientOcclusionMode
     {
-        None,
         GroundTruth,
     }
 
     public enum URPInjectionPoint
     {
-        BeforeRenderingOpaques,
-        AfterRenderingOpaques,
         BeforeRenderingTransparents,
     }
 
     public enum GTAODenoisingMode
     {
-        None,
-        Default,
         MaximumQuality,
     }
 

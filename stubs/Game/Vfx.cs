@@ -233,7 +233,6 @@ public class RocketDriverEquipmentVfx : MonoBehaviour
 /// <summary>What a geyser throws up.</summary>
 public enum GeyserType
 {
-    Water,
     Lava,
 }
 
