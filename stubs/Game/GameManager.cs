@@ -25,28 +25,24 @@ public enum TextHighlight
 }
 
 /// <summary>The game's UI settings: the chat colour of the Info highlight slot.</summary>
-[Serializable]
 public class UiSettings
 {
     public string ApplyColorTag(string text, TextHighlight highlight) => "<color=#66CCFF>" + text + "</color>";
 }
 
 /// <summary>Every hole of every course, indexed by the global hole index.</summary>
-[Serializable]
 public class CourseCollection
 {
     public HoleData[] allHoles = Array.Empty<HoleData>();
 }
 
 /// <summary>One course and its post-processing profile.</summary>
-[Serializable]
 public class CourseData
 {
     public VolumeProfile VolumeProfile;
 }
 
 /// <summary>One hole: the course it belongs to and its own post-processing profile, if any.</summary>
-[Serializable]
 public class HoleData
 {
     public CourseData ParentCourse;
@@ -89,21 +85,18 @@ public static class GameSettings
 
     public static bool IsInitialized => All != null;
 
-    [Serializable]
     public class AllSettings
     {
         public GeneralSettings General = new GeneralSettings();
         public GraphicsSettings Graphics = new GraphicsSettings();
     }
 
-    [Serializable]
     public class GeneralSettings
     {
         public bool ExplosionFlashes = true;
         public bool CameraFlashes = true;
     }
 
-    [Serializable]
     public class GraphicsSettings
     {
         public enum Quality

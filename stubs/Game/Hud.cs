@@ -90,7 +90,6 @@ public class TimerBarUiManager : SingletonBehaviour<TimerBarUiManager>
 }
 
 /// <summary>How a timer bar looks.</summary>
-[Serializable]
 public class TimerBarUiSettings { }
 
 /// <summary>One timer bar; its settings are read by field name.</summary>
@@ -129,7 +128,6 @@ public class WindInfoUi : MonoBehaviour { }
 public class SpeedBoostWheelUi : MonoBehaviour { }
 
 /// <summary>How a world-space marker looks.</summary>
-[Serializable]
 public class WorldspaceIconUiSettings { }
 
 /// <summary>The shared settings of each kind of world-space marker.</summary>

@@ -71,7 +71,7 @@ namespace HTraceAO.Rendering.URP.Infrastructure
 {
     using HTraceAO.Rendering.Shared.Globals;
 
-    /// <summary>HTrace's ambient occlusion settings on a volume.</summary>
+    /// <summary>HTrace's ambient occlusion settings on a volume. What they start at is a placeholder: the plugin overrides every one before it turns the volume on.</summary>
     public class HTraceAOVolume : VolumeComponent
     {
         public BoolParameter Enable = new BoolParameter(false);
@@ -79,11 +79,11 @@ namespace HTraceAO.Rendering.URP.Infrastructure
         public VolumeParameter<URPInjectionPoint> InjectionPoint = new VolumeParameter<URPInjectionPoint>();
         public BoolParameter ReconstructNormals = new BoolParameter(false);
         public VolumeParameter<GTAOResolutionMode> GTAOResolution = new VolumeParameter<GTAOResolutionMode>();
-        public IntParameter GTAOSliceCount = new IntParameter(2);
-        public IntParameter GTAOStepCount = new IntParameter(16);
-        public FloatParameter GTAOWorldSpaceRadius = new FloatParameter(1f);
+        public IntParameter GTAOSliceCount = new IntParameter(0);
+        public IntParameter GTAOStepCount = new IntParameter(0);
+        public FloatParameter GTAOWorldSpaceRadius = new FloatParameter(0f);
         public VolumeParameter<GTAODenoisingMode> GTAODenoising = new VolumeParameter<GTAODenoisingMode>();
-        public FloatParameter Intensity = new FloatParameter(1f);
+        public FloatParameter Intensity = new FloatParameter(0f);
         public FloatParameter DirectLightingOcclusion = new FloatParameter(0f);
     }
 }
@@ -110,11 +110,11 @@ namespace HTraceAO.Rendering.URP.Passes
 
 namespace Game.Rendering.Fog
 {
-    /// <summary>The game's distance fog, set on a volume.</summary>
+    /// <summary>The game's distance fog, set on a volume. What it starts at is a placeholder: the plugin sets all three whenever it turns the fog on.</summary>
     public class EnvironmentFogOverride : VolumeComponent
     {
-        public ColorParameter fogColor = new ColorParameter(Color.gray);
+        public ColorParameter fogColor = new ColorParameter(Color.black);
         public FloatParameter fogStart = new FloatParameter(0f);
-        public FloatParameter fogEnd = new FloatParameter(1000f);
+        public FloatParameter fogEnd = new FloatParameter(0f);
     }
 }
