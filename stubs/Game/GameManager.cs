@@ -18,7 +18,7 @@ public class GameManager : MonoBehaviour
     public static string RichTextNoParse(string text) => "<noparse>" + text + "</noparse>";
 }
 
-/// <summary>The colour slots text can be highlighted with.</summary>
+/// <summary>The colour slot the plugin highlights its chat tag with.</summary>
 public enum TextHighlight
 {
     Info,
