@@ -18,39 +18,31 @@ public class GameManager : MonoBehaviour
     public static string RichTextNoParse(string text) => "<noparse>" + text + "</noparse>";
 }
 
-/// <summary>The colour slots text can be highlighted with.</summary>
+/// <summary>The colour slot the plugin highlights its chat tag with.</summary>
 public enum TextHighlight
 {
-    None,
     Info,
 }
 
-/// <summary>The game's UI settings: the colour of each highlight slot.</summary>
-[Serializable]
+/// <summary>The game's UI settings: the chat colour of the Info highlight slot.</summary>
 public class UiSettings
 {
-    public string infoColorHex = "66CCFF";
-
-    public string ApplyColorTag(string text, TextHighlight highlight) =>
-        highlight == TextHighlight.Info ? "<color=#" + infoColorHex + ">" + text + "</color>" : text;
+    public string ApplyColorTag(string text, TextHighlight highlight) => "<color=#66CCFF>" + text + "</color>";
 }
 
 /// <summary>Every hole of every course, indexed by the global hole index.</summary>
-[Serializable]
 public class CourseCollection
 {
     public HoleData[] allHoles = Array.Empty<HoleData>();
 }
 
 /// <summary>One course and its post-processing profile.</summary>
-[Serializable]
 public class CourseData
 {
     public VolumeProfile VolumeProfile;
 }
 
 /// <summary>One hole: the course it belongs to and its own post-processing profile, if any.</summary>
-[Serializable]
 public class HoleData
 {
     public CourseData ParentCourse;
@@ -93,28 +85,23 @@ public static class GameSettings
 
     public static bool IsInitialized => All != null;
 
-    [Serializable]
     public class AllSettings
     {
         public GeneralSettings General = new GeneralSettings();
         public GraphicsSettings Graphics = new GraphicsSettings();
     }
 
-    [Serializable]
     public class GeneralSettings
     {
         public bool ExplosionFlashes = true;
         public bool CameraFlashes = true;
     }
 
-    [Serializable]
     public class GraphicsSettings
     {
         public enum Quality
         {
             Off,
-            Low,
-            Medium,
             High,
         }
 
