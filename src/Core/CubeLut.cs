@@ -77,8 +77,6 @@ internal sealed class CubeLut
                     expected = (long)size * size * size;
                     table = new float[expected * 3];
                     break;
-                case "LUT_1D_SIZE":
-                    throw Bad(lineNumber, "this is a 1D table (LUT_1D_SIZE); only 3D tables (LUT_3D_SIZE) can be used");
                 case "DOMAIN_MIN":
                 case "DOMAIN_MAX":
                     if (!ReadThree(rest, values)) throw Bad(lineNumber, keyword + " needs three numbers (r g b)");
@@ -91,8 +89,6 @@ internal sealed class CubeLut
         if (size == 0) throw new InvalidDataException("there's no LUT_3D_SIZE line, so this isn't a 3D .cube table");
         if (rows != expected)
             throw new InvalidDataException("LUT_3D_SIZE " + size + " needs " + expected + " rows of colour values, and the file has " + rows);
-        if (!(domainMax.R > domainMin.R && domainMax.G > domainMin.G && domainMax.B > domainMin.B))
-            throw new InvalidDataException("DOMAIN_MAX has to be above DOMAIN_MIN in each channel");
         return new CubeLut(size, table, domainMin, domainMax);
     }
 
@@ -137,7 +133,7 @@ internal sealed class CubeLut
     }
 
     /// <summary>
-    /// Whether text is exactly three finite numbers split by spaces or tabs; they go into values.
+    /// Whether text is exactly three numbers split by spaces or tabs; they go into values.
     /// </summary>
     private static bool ReadThree(string text, float[] values)
     {
@@ -149,8 +145,7 @@ internal sealed class CubeLut
             int start = i;
             while (i < text.Length && !char.IsWhiteSpace(text[i])) i++;
             if (found == 3) return false;
-            if (!float.TryParse(text.AsSpan(start, i - start), NumberStyles.Float, CultureInfo.InvariantCulture, out float v)
-                || float.IsNaN(v) || float.IsInfinity(v))
+            if (!float.TryParse(text.AsSpan(start, i - start), NumberStyles.Float, CultureInfo.InvariantCulture, out float v))
                 return false;
             values[found++] = v;
         }

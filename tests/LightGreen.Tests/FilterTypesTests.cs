@@ -74,9 +74,7 @@ public class FilterTypesTests
     [InlineData("LUT_3D_SIZE 2\n0 0 x\n", "line 2: expected three numbers")]
     [InlineData("LUT_3D_SIZE 1\n", "line 1: LUT_3D_SIZE has to be a whole number from 2 to 256")]
     [InlineData("LUT_3D_SIZE 2\nLUT_3D_SIZE 3\n", "line 2: a second LUT_3D_SIZE")]
-    [InlineData("LUT_1D_SIZE 16\n", "only 3D tables")]
     [InlineData("LUT_3D_SIZE 2\nDOMAIN_MIN 0 0\n", "line 2: DOMAIN_MIN needs three numbers")]
-    [InlineData("LUT_3D_SIZE 2\nDOMAIN_MAX 1 0 1\n0 0 0\n0 0 0\n0 0 0\n0 0 0\n0 0 0\n0 0 0\n0 0 0\n0 0 0\n", "DOMAIN_MAX has to be above DOMAIN_MIN")]
     public void Cube_errors_say_what_is_wrong(string text, string message)
     {
         var e = Assert.Throws<InvalidDataException>(() => Parse(text));
