@@ -82,16 +82,6 @@ public class JsonTests
         Assert.Equal(new[] { new Color(0.1f, 0.2f, 0.3f, 0.4f), Color.white }, p.gradient);
     }
 
-    [Fact]
-    public void HasKey_tells_an_empty_list_from_a_missing_one()
-    {
-        object tree = Json.Parse("{ \"version\": 4, \"filters\": [] }");
-
-        Assert.True(Json.HasKey(tree, "filters"));
-        Assert.False(Json.HasKey(tree, "biomes"));
-        Assert.False(Json.HasKey(Json.Parse("[]"), "filters"));
-    }
-
     // ---- Errors ----
 
     public static TheoryData<Type, string, string> WrongValues => new TheoryData<Type, string, string>

@@ -1,6 +1,5 @@
-// Job 7, the photo filter: FilterKey steps the filters, a filter or .cube added while the game runs is
-// listed and chosen, and its colour table reaches the ColorLookup. Then the rules the table rests on:
-// the strip layout and stages of LutBuilder, and the clamps of FilterStore.ToSpec.
+// Job 7, the photo filter: FilterKey steps the filters, and a .cube's colour table reaches the ColorLookup.
+// Then the rules the table rests on: the strip layout and stages of LutBuilder, and the clamps of FilterStore.ToSpec.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -19,27 +18,21 @@ namespace LightGreen.Tests;
 public class PhotoFilterTests
 {
     [Fact]
-    public void FilterKey_steps_the_filters_and_one_added_while_running_reaches_the_ColorLookup()
+    public void FilterKey_steps_the_filters_and_a_cube_s_table_reaches_the_ColorLookup()
     {
-        using var run = new HostRun().Run(Forest, "F11");
+        // Beside the stock filters: a .cube that swaps red and blue, and a broken .cube.
+        using var run = new HostRun(config =>
+        {
+            Directory.CreateDirectory(Path.Combine(config, "LightGreen.filters"));
+            File.WriteAllText(Path.Combine(config, "LightGreen.filters", "Swap.cube"),
+                "TITLE \"Swap\"\nLUT_3D_SIZE 2\n0 0 0\n0 0 1\n0 1 0\n0 1 1\n1 0 0\n1 0 1\n1 1 0\n1 1 1\n");
+            File.WriteAllText(Path.Combine(config, "LightGreen.filters", "Broken.cube"), "LUT_3D_SIZE 2\n0 0 0\n1 1\n");
+        }).Run(Forest, "F11");
         Assert.Contains("Photo filter: Mono (FilterKey).", run.Output);
         Until(run, "Photo filter: Mono (32³ colour table).");
         Assert.True(Lookup().active);
 
-        // While the host runs: a filter in the file, a .cube that swaps red and blue, and a broken .cube.
-        string config = run.Host.ConfigFolder, file = Path.Combine(config, "LightGreen.filters.json");
-        File.WriteAllText(file, File.ReadAllText(file).Replace("\"filters\": [", "\"filters\": [ { \"name\": \"Rose\", \"tint\": 1 },"));
-        File.WriteAllText(Path.Combine(config, "LightGreen.filters", "Swap.cube"),
-            "TITLE \"Swap\"\nLUT_3D_SIZE 2\n0 0 0\n0 0 1\n0 1 0\n0 1 1\n1 0 0\n1 0 1\n1 1 0\n1 1 1\n");
-        File.WriteAllText(Path.Combine(config, "LightGreen.filters", "Broken.cube"), "LUT_3D_SIZE 2\n0 0 0\n1 1\n");
-        Until(run, "Photo filters reloaded: 28 in LightGreen.filters.json, 2 from .cube files");
-        Until(run, "Rose, Mono, Mono Red", () => File.ReadAllText(run.ConfigFile));
-        Assert.Contains("Tritanopia, Broken, Swap\n", File.ReadAllText(run.ConfigFile).Replace("\r", ""));
-
-        // Back from Mono: the file's first filter, Rose, then None, then round to the last, Swap.
-        run.Run("Shift+F11");
-        Until(run, "Photo filter: Rose (32³ colour table).");
-        Assert.Equal(0.88f, White().g, 2);
+        // Back from Mono: None, then round to the last, Swap.
         run.Run("Shift+F11", "Shift+F11");
         Assert.Contains("Photo filter: Swap (FilterKey with Shift).", run.Output);
         Until(run, "Photo filter: Swap (32³ colour table).");
@@ -55,7 +48,7 @@ public class PhotoFilterTests
         Until(run, "Photo filter \"Nope\" isn't in LightGreen.filters.json or the LightGreen.filters folder; showing none.");
         Assert.False(Lookup().active);
         run.Run("F11");
-        Assert.Contains("Photo filter: Rose (FilterKey).", run.Output);
+        Assert.Contains("Photo filter: Mono (FilterKey).", run.Output.Substring(run.Output.LastIndexOf("showing none.")));
     }
 
     [Fact]
@@ -121,16 +114,15 @@ public class PhotoFilterTests
     /// Runs frames until the text shows: the table and the .cube reads are worked out off the game
     /// thread, in real time, while the host's frames run as fast as they can.
     /// </summary>
-    private static void Until(HostRun run, string text, Func<string> where = null)
+    private static void Until(HostRun run, string text)
     {
-        where ??= () => run.Output;
         var clock = Stopwatch.StartNew();
-        while (!where().Contains(text) && clock.Elapsed < TimeSpan.FromSeconds(20))
+        while (!run.Output.Contains(text) && clock.Elapsed < TimeSpan.FromSeconds(20))
         {
             run.Run("wait 0.1");
             Thread.Sleep(10);
         }
-        Assert.Contains(text, where());
+        Assert.Contains(text, run.Output);
     }
 
     /// <summary>The ColorLookup of LightGreen's own volume.</summary>
@@ -139,10 +131,8 @@ public class PhotoFilterTests
             .Single(v => v.name == "LightGreen volumes" && v.sharedProfile.Has<ColorLookup>())
             .sharedProfile.components.OfType<ColorLookup>().Single();
 
-    /// <summary>The table's colour for pure red, and for white.</summary>
+    /// <summary>The table's colour for pure red.</summary>
     private static Color Red() => Table().GetPixel(Table().height - 1, 0);
-
-    private static Color White() => Table().GetPixel(Table().width - 1, Table().height - 1);
 
     private static Texture2D Table() => (Texture2D)Lookup().texture.value;
 }

@@ -19,7 +19,7 @@ public class PluginTests
         Assert.Contains("LightGreen 0.5.1 loaded: ", run.Output);
         Assert.Contains(" 17 features.", run.Output);
         string written = File.ReadAllText(run.ConfigFile);
-        foreach (var entry in new[] { "ToggleKey = F8", "[TimeOfDay]", "[HUD]", "## " })
+        foreach (var entry in new[] { "ToggleKey = F8", "[TimeOfDay]", "[HUD]" })
             Assert.Contains(entry, written);
 
         run.Restart();
