@@ -1,4 +1,4 @@
-// Stand-in for BepInEx 5's BepInPlugin attribute: the plugin's GUID, name and version, plain state only.
+// Stand-in for BepInEx 5's BepInPlugin attribute: the plugin's GUID and name, plain state only (the version is taken, and nothing reads it).
 using System;
 
 namespace BepInEx
@@ -6,15 +6,13 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; protected set; }
-        public string Name { get; protected set; }
-        public Version Version { get; protected set; }
+        public string GUID { get; }
+        public string Name { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = System.Version.TryParse(Version, out var parsed) ? parsed : null;
         }
     }
 }

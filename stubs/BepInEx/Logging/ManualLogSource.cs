@@ -5,24 +5,18 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        private static readonly object WriteLock = new object();
-
-        public string SourceName { get; }
+        private readonly string _source;
 
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _source = sourceName;
         }
 
         /// <summary>Prints e.g. "[Info   :LightGreen] text".</summary>
-        public void Log(LogLevel level, object data)
-        {
-            string line = $"[{level,-7}:{SourceName}] {data}";
-            lock (WriteLock) Console.Out.WriteLine(line);
-        }
+        private void Log(string level, object data) => Console.Out.WriteLine($"[{level,-7}:{_source}] {data}");
 
-        public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
+        public void LogError(object data) => Log("Error", data);
+        public void LogWarning(object data) => Log("Warning", data);
+        public void LogInfo(object data) => Log("Info", data);
     }
 }
