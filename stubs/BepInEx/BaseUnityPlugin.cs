@@ -16,11 +16,8 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            if (metadata == null)
-                throw new InvalidOperationException($"{GetType().FullName} has no BepInPlugin attribute.");
-
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
         }
     }
 }

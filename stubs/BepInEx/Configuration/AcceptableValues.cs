@@ -1,5 +1,5 @@
 // Stand-in for BepInEx 5's AcceptableValueBase, AcceptableValueList<T> and AcceptableValueRange<T>:
-// what a setting may hold, how a value is brought into it, and its "# Acceptable ..." line in the .cfg.
+// what a setting may hold, how a value is brought into it, and its "# Acceptable values: ..." line in the .cfg.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -8,30 +8,19 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
-        public Type ValueType { get; }
-
         /// <summary>The value itself when acceptable, otherwise the nearest acceptable one.</summary>
         public abstract object Clamp(object value);
-
-        public abstract bool IsValid(object value);
 
         /// <summary>The comment line written above the setting, "#" included.</summary>
         public abstract string ToDescriptionString();
     }
 
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
+    public class AcceptableValueList<T> : AcceptableValueBase
     {
         private readonly T[] _acceptableValues;
 
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
+        public AcceptableValueList(params T[] acceptableValues)
         {
-            if (acceptableValues == null) throw new ArgumentNullException(nameof(acceptableValues));
-            if (acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed.", nameof(acceptableValues));
             _acceptableValues = acceptableValues;
         }
 
@@ -40,38 +29,30 @@ namespace BepInEx.Configuration
         /// <summary>An unlisted value becomes the first listed one.</summary>
         public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
 
-        public override bool IsValid(object value) =>
-            value is T v && AcceptableValues.Any(x => x == null ? v == null : x.Equals(v));
+        public virtual bool IsValid(object value) => value is T v && AcceptableValues.Contains(v);
 
-        public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => Convert.ToString(x, CultureInfo.InvariantCulture)));
+        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            if (maxValue == null) throw new ArgumentNullException(nameof(maxValue));
-            if (minValue == null) throw new ArgumentNullException(nameof(minValue));
-            if (minValue.CompareTo(maxValue) >= 0)
-                throw new ArgumentException("minValue has to be lower than maxValue.");
-            MinValue = minValue;
-            MaxValue = maxValue;
-        }
+        private readonly T _min, _max;
 
-        public virtual T MinValue { get; }
-        public virtual T MaxValue { get; }
+        public AcceptableValueRange(T minValue, T maxValue)
+        {
+            _min = minValue;
+            _max = maxValue;
+        }
 
         public override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
+            if (_min.CompareTo(value) > 0) return _min;
+            if (_max.CompareTo(value) < 0) return _max;
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
+        /// <summary>E.g. "# Acceptable values: 0.5 to 1.5".</summary>
         public override string ToDescriptionString() =>
-            string.Format(CultureInfo.InvariantCulture, "# Acceptable value range: From {0} to {1}", MinValue, MaxValue);
+            string.Format(CultureInfo.InvariantCulture, "# Acceptable values: {0} to {1}", _min, _max);
     }
 }

@@ -1,17 +1,15 @@
-// Stand-in for BepInEx 5's ConfigDescription: a setting's description, acceptable values and tags.
+// Stand-in for BepInEx 5's ConfigDescription: a setting's description and acceptable values.
 namespace BepInEx.Configuration
 {
     public class ConfigDescription
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? "";
+            Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 }

@@ -8,81 +8,36 @@ namespace BepInEx.Configuration
 {
     public abstract class ConfigEntryBase
     {
-        protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType,
-            object defaultValue, ConfigDescription configDescription)
+        private protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition)
         {
-            ConfigFile = configFile ?? throw new ArgumentNullException(nameof(configFile));
-            Definition = definition ?? throw new ArgumentNullException(nameof(definition));
-            SettingType = settingType ?? throw new ArgumentNullException(nameof(settingType));
-            Description = configDescription ?? new ConfigDescription("");
-            if (Description.AcceptableValues != null && !SettingType.IsAssignableFrom(Description.AcceptableValues.ValueType))
-                throw new ArgumentException("The acceptable values' type differs from the setting's type.", nameof(configDescription));
-            DefaultValue = defaultValue;
+            ConfigFile = configFile;
+            Definition = definition;
         }
 
-        public ConfigFile ConfigFile { get; }
+        private protected ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
-        public ConfigDescription Description { get; }
-        public Type SettingType { get; }
-        public object DefaultValue { get; }
 
-        public abstract object BoxedValue { get; set; }
+        internal abstract string GetSerializedValue();
 
-        public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
-
-        /// <summary>Sets the value from its text in the file; text that isn't a value of the type is reported and ignored.</summary>
-        public void SetSerializedValue(string value)
-        {
-            object parsed;
-            try
-            {
-                parsed = TomlTypeConverter.ConvertToValue(value, SettingType);
-            }
-            catch (Exception e) when (e is FormatException or ArgumentException or OverflowException)
-            {
-                ConfigFile.ReportBadValue(Definition, value, e);
-                return;
-            }
-            BoxedValue = parsed;
-        }
+        /// <summary>Sets the value from its text in the file, as a change; text that isn't a value of the type is reported and ignored.</summary>
+        internal abstract void SetSerializedValue(string value);
 
         /// <summary>The comment lines above the setting's "Key = value" line.</summary>
-        internal void WriteDescription(TextWriter writer)
-        {
-            if (!string.IsNullOrEmpty(Description.Description))
-                foreach (string line in Description.Description.Replace("\r\n", "\n").Split('\n'))
-                    writer.WriteLine("## " + line);
-
-            writer.WriteLine("# Setting type: " + SettingType.Name);
-            writer.WriteLine("# Default value: " + TomlTypeConverter.ConvertToString(DefaultValue, SettingType));
-
-            if (Description.AcceptableValues != null)
-            {
-                writer.WriteLine(Description.AcceptableValues.ToDescriptionString());
-            }
-            else if (SettingType.IsEnum)
-            {
-                writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(SettingType)));
-                if (SettingType.IsDefined(typeof(FlagsAttribute), false))
-                    writer.WriteLine("# Multiple values can be set at the same time by separating them with , (e.g. Debug, Warning)");
-            }
-        }
-
-        protected object ClampValue(object value) =>
-            Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
-
-        /// <summary>Saves the file if it saves on every set, then raises the file's SettingChanged.</summary>
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
+        internal abstract void WriteDescription(TextWriter writer);
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
+        private readonly T _defaultValue;
+        private readonly ConfigDescription _description;
         private T _typedValue;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription)
-            : base(configFile, definition, typeof(T), defaultValue, configDescription)
+            : base(configFile, definition)
         {
-            _typedValue = (T)ClampValue(defaultValue);
+            _defaultValue = defaultValue;
+            _description = configDescription;
+            _typedValue = Clamp(defaultValue);
         }
 
         public event EventHandler SettingChanged;
@@ -92,10 +47,10 @@ namespace BepInEx.Configuration
             get => _typedValue;
             set
             {
-                value = (T)ClampValue(value);
+                value = Clamp(value);
                 if (EqualityComparer<T>.Default.Equals(_typedValue, value)) return;
                 _typedValue = value;
-                OnSettingChanged(this);
+                ConfigFile.OnSettingChanged(this);
                 var handler = SettingChanged;
                 if (handler == null) return;
                 try { handler(this, EventArgs.Empty); }
@@ -103,13 +58,44 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue
+        internal override string GetSerializedValue() => TomlTypeConverter.ConvertToString(_typedValue, typeof(T));
+
+        internal override void SetSerializedValue(string value)
         {
-            get => Value;
-            set => Value = (T)value;
+            if (TryRead(value, out T read)) Value = read;
         }
 
         /// <summary>Bind's value from the file: no events, no save.</summary>
-        internal void SetSilently(T value) => _typedValue = (T)ClampValue(value);
+        internal void SetSilently(string value)
+        {
+            if (TryRead(value, out T read)) _typedValue = Clamp(read);
+        }
+
+        internal override void WriteDescription(TextWriter writer)
+        {
+            writer.WriteLine("## " + _description.Description);
+            writer.WriteLine("# Default value: " + TomlTypeConverter.ConvertToString(_defaultValue, typeof(T)));
+            if (_description.AcceptableValues != null)
+                writer.WriteLine(_description.AcceptableValues.ToDescriptionString());
+            else if (typeof(T).IsEnum)
+                writer.WriteLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(typeof(T))));
+        }
+
+        private bool TryRead(string text, out T value)
+        {
+            try
+            {
+                value = (T)TomlTypeConverter.ConvertToValue(text, typeof(T));
+                return true;
+            }
+            catch (Exception e) when (e is FormatException or ArgumentException or OverflowException)
+            {
+                ConfigFile.ReportBadValue(Definition, text, e);
+                value = default;
+                return false;
+            }
+        }
+
+        private T Clamp(T value) => _description.AcceptableValues != null ? (T)_description.AcceptableValues.Clamp(value) : value;
     }
 }

@@ -13,7 +13,6 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private static readonly ManualLogSource ConfigLog = new ManualLogSource("BepInEx");
-        private readonly object _ioLock = new object();
 
         /// <summary>The bound entries, in the order they were bound.</summary>
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
@@ -27,59 +26,34 @@ namespace BepInEx.Configuration
         /// <summary>When true, every change of a value through its entry writes the file at once.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
 
-        private readonly BepInPlugin _ownerMetadata;
-
         /// <summary>Raised after a value of any entry of this file changed.</summary>
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        /// <summary>Reads the file when there is one. Every caller here passes false for saveOnInit: the first Bind writes the file.</summary>
+        public ConfigFile(string configPath, bool saveOnInit)
         {
-            if (configPath == null) throw new ArgumentNullException(nameof(configPath));
             ConfigFilePath = configPath;
-            _ownerMetadata = ownerMetadata;
-
             if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
         /// <summary>
-        /// The entry under section and key, made on the first call: its value is the file's when the file has the
-        /// key, otherwise the default. The file is then written when SaveOnConfigSet is on.
+        /// The entry under section and key (each is bound once): its value is the file's when the file has the key,
+        /// otherwise the default. The file is then written when SaveOnConfigSet is on.
         /// </summary>
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            if (!TomlTypeConverter.CanConvert(typeof(T)))
-                throw new ArgumentException($"Type {typeof(T)} is not supported by the config system.");
-
             var definition = new ConfigDefinition(section, key);
-            lock (_ioLock)
-            {
-                if (_entries.TryGetValue(definition, out var existing))
-                    return existing as ConfigEntry<T>
-                        ?? throw new InvalidOperationException($"{definition} is already bound as {existing.SettingType.Name}.");
+            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            _entries.Add(definition, entry);
+            _order.Add(definition);
 
-                var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
-                _entries[definition] = entry;
-                _order.Add(definition);
+            if (OrphanedEntries.Remove(definition, out string text)) entry.SetSilently(text);
 
-                if (OrphanedEntries.TryGetValue(definition, out string text))
-                {
-                    OrphanedEntries.Remove(definition);
-                    try { entry.SetSilently((T)TomlTypeConverter.ConvertToValue(text, typeof(T))); }
-                    catch (Exception e) when (e is FormatException or ArgumentException or OverflowException)
-                    {
-                        ReportBadValue(definition, text, e);
-                    }
-                }
-
-                if (SaveOnConfigSet) Save();
-                return entry;
-            }
+            if (SaveOnConfigSet) Save();
+            return entry;
         }
 
         /// <summary>
@@ -88,64 +62,48 @@ namespace BepInEx.Configuration
         /// </summary>
         public void Reload()
         {
-            lock (_ioLock)
-            {
-                var read = Parse(File.ReadAllLines(ConfigFilePath, Encoding.UTF8));
+            var read = Parse(File.ReadAllLines(ConfigFilePath, Encoding.UTF8));
 
-                // The orphans are settled before any value is set, so a save made by a setter keeps them all.
-                OrphanedEntries.Clear();
-                foreach (var pair in read)
-                    if (!_entries.ContainsKey(pair.Key))
-                        OrphanedEntries[pair.Key] = pair.Value;
+            // The orphans are settled before any value is set, so a save made by a setter keeps them all.
+            OrphanedEntries.Clear();
+            foreach (var pair in read)
+                if (!_entries.ContainsKey(pair.Key))
+                    OrphanedEntries[pair.Key] = pair.Value;
 
-                foreach (var pair in read)
-                    if (_entries.TryGetValue(pair.Key, out var entry))
-                        entry.SetSerializedValue(pair.Value);
-            }
+            foreach (var pair in read)
+                if (_entries.TryGetValue(pair.Key, out var entry))
+                    entry.SetSerializedValue(pair.Value);
         }
 
         /// <summary>Writes every entry and orphan to the file, section by section.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Save()
         {
-            lock (_ioLock)
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+
+            var text = new StringWriter();
+            var lines = _order.Select(d => (Definition: d, Entry: _entries[d], Orphan: (string)null))
+                .Concat(OrphanedEntries.Select(o => (Definition: o.Key, Entry: (ConfigEntryBase)null, Orphan: o.Value)));
+            foreach (var section in lines.GroupBy(x => x.Definition.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
-                string directory = Path.GetDirectoryName(ConfigFilePath);
-                if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
-
-                var text = new StringWriter { NewLine = Environment.NewLine };
-                if (_ownerMetadata != null)
+                text.WriteLine("[" + section.Key + "]");
+                foreach (var line in section)
                 {
-                    text.WriteLine($"## Settings file was created by plugin {_ownerMetadata.Name} v{_ownerMetadata.Version}");
-                    text.WriteLine($"## Plugin GUID: {_ownerMetadata.GUID}");
                     text.WriteLine();
-                }
-
-                var lines = _order.Select(d => (Definition: d, Entry: _entries[d], Orphan: (string)null))
-                    .Concat(OrphanedEntries.Select(o => (Definition: o.Key, Entry: (ConfigEntryBase)null, Orphan: o.Value)));
-                foreach (var section in lines.GroupBy(x => x.Definition.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
-                {
-                    text.WriteLine("[" + section.Key + "]");
-                    foreach (var line in section)
+                    if (line.Entry != null)
                     {
-                        text.WriteLine();
-                        if (line.Entry != null)
-                        {
-                            line.Entry.WriteDescription(text);
-                            text.WriteLine(line.Definition.Key + " = " + line.Entry.GetSerializedValue());
-                        }
-                        else
-                        {
-                            text.WriteLine(line.Definition.Key + " = " + line.Orphan);
-                        }
+                        line.Entry.WriteDescription(text);
+                        text.WriteLine(line.Definition.Key + " = " + line.Entry.GetSerializedValue());
                     }
-                    text.WriteLine();
+                    else
+                    {
+                        text.WriteLine(line.Definition.Key + " = " + line.Orphan);
+                    }
                 }
-
-                using var stream = new FileStream(ConfigFilePath, FileMode.Create, FileAccess.Write, FileShare.Read);
-                using var writer = new StreamWriter(stream, new UTF8Encoding(false));
-                writer.Write(text.ToString());
+                text.WriteLine();
             }
+
+            File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
         /// <summary>"Key = value" lines under "[Section]" headers; blank lines and # comments skipped; the last of a repeated key wins.</summary>
@@ -173,19 +131,19 @@ namespace BepInEx.Configuration
         }
 
         /// <summary>Called by an entry whose value changed: saves when SaveOnConfigSet, then raises SettingChanged.</summary>
-        internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
+        internal void OnSettingChanged(ConfigEntryBase changedEntry)
         {
             if (SaveOnConfigSet) Save();
             var handler = SettingChanged;
             if (handler == null) return;
-            try { handler(sender, new SettingChangedEventArgs(changedEntry)); }
+            try { handler(changedEntry, new SettingChangedEventArgs()); }
             catch (Exception e) { ReportHandlerError(changedEntry.Definition, e); }
         }
 
         internal static void ReportBadValue(ConfigDefinition definition, string text, Exception error) =>
-            ConfigLog.LogWarning($"Config value of setting \"{definition}\" could not be parsed and will be ignored. Reason: {error.Message}; Value: {text}");
+            ConfigLog.LogWarning($"The config file's {definition} = {text} isn't a value of that setting ({error.Message}); it is left as it was.");
 
         internal static void ReportHandlerError(ConfigDefinition definition, Exception error) =>
-            ConfigLog.LogError($"A SettingChanged handler of \"{definition}\" failed: {error}");
+            ConfigLog.LogError($"Something that follows {definition} failed on its change: {error}");
     }
 }
