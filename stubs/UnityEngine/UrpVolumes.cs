@@ -1,73 +1,68 @@
 // Stand-in for URP's post-processing volume components (UnityEngine.Rendering.Universal): the parameters the plugin reads and
-// overrides, with Unity's names, defaults and ranges. Plain state only, no post-processing.
+// overrides, with Unity's names. Plain state only, no post-processing. No default or range of Unity's is kept, since no result
+// depends on one: the plugin reads a course's parameter only where the course overrode it, the host shows only overridden
+// parameters, and the plugin clamps every value it writes into the parameter's range itself.
 namespace UnityEngine.Rendering.Universal
 {
     public sealed class Bloom : VolumeComponent
     {
-        public MinFloatParameter threshold = new MinFloatParameter(0.9f, 0f);
-        public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
+        public FloatParameter threshold = new FloatParameter(0f);
+        public FloatParameter intensity = new FloatParameter(0f);
     }
 
     public sealed class ChromaticAberration : VolumeComponent
     {
-        public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
+        public FloatParameter intensity = new FloatParameter(0f);
     }
 
     public sealed class ColorAdjustments : VolumeComponent
     {
         public FloatParameter postExposure = new FloatParameter(0f);
-        public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
-        public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
+        public FloatParameter contrast = new FloatParameter(0f);
+        public FloatParameter saturation = new FloatParameter(0f);
     }
 
     public sealed class ColorLookup : VolumeComponent
     {
-        public TextureParameter texture = new TextureParameter(null);
-        public ClampedFloatParameter contribution = new ClampedFloatParameter(0f, 0f, 1f);
+        public VolumeParameter<Texture> texture = new VolumeParameter<Texture>();
+        public FloatParameter contribution = new FloatParameter(0f);
     }
 
     public enum DepthOfFieldMode
     {
-        Off,
-        Gaussian,
         Bokeh
-    }
-
-    public sealed class DepthOfFieldModeParameter : VolumeParameter<DepthOfFieldMode>
-    {
-        public DepthOfFieldModeParameter(DepthOfFieldMode value, bool overrideState = false) : base(value, overrideState) { }
     }
 
     public sealed class DepthOfField : VolumeComponent
     {
-        public DepthOfFieldModeParameter mode = new DepthOfFieldModeParameter(DepthOfFieldMode.Off);
-        public MinFloatParameter focusDistance = new MinFloatParameter(10f, 0.1f);
-        public ClampedFloatParameter aperture = new ClampedFloatParameter(5.6f, 1f, 32f);
-        public ClampedFloatParameter focalLength = new ClampedFloatParameter(50f, 1f, 300f);
+        public VolumeParameter<DepthOfFieldMode> mode = new VolumeParameter<DepthOfFieldMode>();
+        public FloatParameter focusDistance = new FloatParameter(0f);
+        public FloatParameter aperture = new FloatParameter(0f);
+        public FloatParameter focalLength = new FloatParameter(0f);
     }
 
     public sealed class LensDistortion : VolumeComponent
     {
-        public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, -1f, 1f);
-        public ClampedFloatParameter scale = new ClampedFloatParameter(1f, 0.01f, 5f);
+        public FloatParameter intensity = new FloatParameter(0f);
+        public FloatParameter scale = new FloatParameter(0f);
     }
 
     public sealed class ScreenSpaceLensFlare : VolumeComponent
     {
-        public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
-        public ColorParameter tintColor = new ColorParameter(Color.white);
+        public FloatParameter intensity = new FloatParameter(0f);
+        public ColorParameter tintColor = new ColorParameter(default);
     }
 
     public sealed class Vignette : VolumeComponent
     {
-        public ColorParameter color = new ColorParameter(Color.black, false, false, true);
-        public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
-        public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
+        public ColorParameter color = new ColorParameter(default);
+        public FloatParameter intensity = new FloatParameter(0f);
+        public FloatParameter smoothness = new FloatParameter(0f);
     }
 
     public sealed class WhiteBalance : VolumeComponent
     {
-        public ClampedFloatParameter temperature = new ClampedFloatParameter(0f, -100f, 100f);
-        public ClampedFloatParameter tint = new ClampedFloatParameter(0f, -100f, 100f);
+        public FloatParameter temperature = new FloatParameter(0f);
+        public FloatParameter tint = new FloatParameter(0f);
     }
 }
