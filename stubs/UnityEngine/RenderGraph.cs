@@ -2,13 +2,12 @@
 // and renderer lists, and raster passes recorded with their render functions. Plain state only, no rendering.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering.RendererUtils;
 
 namespace UnityEngine.Rendering.RenderGraphModule
 {
-    public struct TextureHandle : IEquatable<TextureHandle>
+    public struct TextureHandle
     {
         public static readonly TextureHandle nullHandle = default;
 
@@ -19,45 +18,26 @@ namespace UnityEngine.Rendering.RenderGraphModule
         public bool IsValid() => id != 0;
 
         public bool Equals(TextureHandle other) => id == other.id;
-        public override bool Equals(object obj) => obj is TextureHandle other && Equals(other);
-        public override int GetHashCode() => id;
     }
 
+    // Nothing draws a renderer list here, so its handle keeps nothing.
     public struct RendererListHandle
     {
-        internal int id;
-
-        internal RendererListHandle(int id) { this.id = id; }
-
-        public bool IsValid() => id != 0;
-
-        public static implicit operator RendererList(RendererListHandle rendererList) => new RendererList { handle = rendererList.id };
+        public static implicit operator RendererList(RendererListHandle rendererList) => new RendererList();
     }
 
     public struct TextureDesc
     {
-        public int width;
-        public int height;
         public GraphicsFormat format;
         public string name;
         public bool clearBuffer;
-        public TextureDesc(int width, int height, bool dynamicResolution = false, bool xrReady = false) : this()
-        {
-            this.width = width;
-            this.height = height;
-            clearBuffer = true;
-        }
+
+        public TextureDesc(int width, int height, bool dynamicResolution, bool xrReady) : this() { }
     }
 
-    [Flags]
     public enum AccessFlags
     {
-        None = 0,
-        Read = 1,
-        Write = 2,
-        Discard = 4,
-        WriteAll = Write | Discard,
-        ReadWrite = Read | Write
+        Write
     }
 
     public delegate void BaseRenderFunc<PassData, ContextType>(PassData data, ContextType renderGraphContext) where PassData : class, new();
@@ -83,10 +63,9 @@ namespace UnityEngine.Rendering.RenderGraphModule
 
     public class RenderGraph
     {
-        // A recorded raster pass: its name, its data and the function that would draw it.
+        // A recorded raster pass: its data and the function that would draw it.
         internal sealed class RasterPass : IRasterRenderGraphBuilder
         {
-            internal string name;
             internal object data;
             internal Action<RasterGraphContext> render;
 
@@ -108,21 +87,17 @@ namespace UnityEngine.Rendering.RenderGraphModule
         int m_NextId;
         readonly List<RasterPass> m_Passes = new List<RasterPass>();
 
-        public RenderGraph(string name = "RenderGraph") { this.name = name; }
-
-        public string name { get; }
-
         public TextureHandle ImportTexture(RTHandle rt) => new TextureHandle(++m_NextId);
 
         public TextureHandle CreateTexture(in TextureDesc desc) => new TextureHandle(++m_NextId);
 
-        public RendererListHandle CreateRendererList(in RendererListParams desc) => new RendererListHandle(++m_NextId);
+        public RendererListHandle CreateRendererList(in RendererListParams desc) => new RendererListHandle();
 
-        public IRasterRenderGraphBuilder AddRasterRenderPass<PassData>(string passName, out PassData passData, ProfilingSampler sampler,
-            [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) where PassData : class, new()
+        public IRasterRenderGraphBuilder AddRasterRenderPass<PassData>(string passName, out PassData passData, ProfilingSampler sampler)
+            where PassData : class, new()
         {
             passData = new PassData();
-            var pass = new RasterPass { name = passName, data = passData };
+            var pass = new RasterPass { data = passData };
             m_Passes.Add(pass);
             return pass;
         }
