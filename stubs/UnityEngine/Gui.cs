@@ -28,7 +28,7 @@ namespace UnityEngine
             "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
 
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
+    public enum FontStyle { Bold }
 
     public class GUIStyleState
     {
@@ -49,7 +49,7 @@ namespace UnityEngine
 
         public FontStyle fontStyle { get; set; }
         public int fontSize { get; set; }
-        public bool richText { get; set; } = true;
+        public bool richText { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
     }
 
@@ -71,8 +71,6 @@ namespace UnityEngine
             _lastLabel = text;
             Console.WriteLine("[GUI] " + text);
         }
-
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
     }
 
     public class TextEditor
@@ -81,16 +79,11 @@ namespace UnityEngine
 
     public static class GUIUtility
     {
-        private static readonly Dictionary<int, object> StateObjects = new Dictionary<int, object>();
-
         // The id of the IMGUI control that has the keyboard; 0 for none.
         public static int keyboardControl { get; set; }
 
-        // The state object of type t held for a control id; throws KeyNotFoundException for an id without one.
-        public static object QueryStateObject(Type t, int controlID)
-        {
-            object o = StateObjects[controlID];
-            return t.IsInstanceOfType(o) ? o : null;
-        }
+        // The state object of type t held for a control id. No control holds one here, so every id throws
+        // KeyNotFoundException, as an id without one does.
+        public static object QueryStateObject(Type t, int controlID) => throw new KeyNotFoundException();
     }
 }

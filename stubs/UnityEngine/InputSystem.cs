@@ -1,6 +1,5 @@
 // Stand-in for the Unity Input System's keyboard (UnityEngine.InputSystem): Keyboard.current, its keys and
 // their per-frame state. The host presses a key for one frame. No devices.
-using System;
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
@@ -26,41 +25,26 @@ namespace UnityEngine.InputSystem
         IMESelected,
     }
 
-    public class InputDevice
-    {
-        public string displayName { get; set; }
-    }
-
-    public class Keyboard : InputDevice
+    public class Keyboard
     {
         public const int KeyCount = (int)Key.IMESelected;
 
-        private readonly KeyControl[] _keys = new KeyControl[KeyCount];
+        private readonly ButtonControl[] _keys = new ButtonControl[KeyCount];
 
         public Keyboard()
         {
-            displayName = "Keyboard";
-            for (int i = 0; i < KeyCount; i++) _keys[i] = new KeyControl((Key)(i + 1));
+            for (int i = 0; i < KeyCount; i++) _keys[i] = new ButtonControl();
             shiftKey = new AnyOfButtons(_keys[(int)Key.LeftShift - 1], _keys[(int)Key.RightShift - 1]);
-            ctrlKey = new AnyOfButtons(_keys[(int)Key.LeftCtrl - 1], _keys[(int)Key.RightCtrl - 1]);
-            altKey = new AnyOfButtons(_keys[(int)Key.LeftAlt - 1], _keys[(int)Key.RightAlt - 1]);
         }
 
         public static Keyboard current { get; set; } = new Keyboard();
 
-        public KeyControl this[Key key]
-        {
-            get
-            {
-                int index = (int)key - 1;
-                if (index < 0 || index >= _keys.Length) throw new ArgumentOutOfRangeException(nameof(key));
-                return _keys[index];
-            }
-        }
+        public string displayName => "Keyboard";
+
+        // A key's button; Key.None, which no key is, is out of range.
+        public ButtonControl this[Key key] => _keys[(int)key - 1];
 
         public ButtonControl shiftKey { get; }
-        public ButtonControl ctrlKey { get; }
-        public ButtonControl altKey { get; }
 
         // Host hook: holds the key down during the current frame (Time.frameCount) only; call it after
         // Time.Advance and before the frame's Update. Press Shift too for a Shift+key.
@@ -72,7 +56,6 @@ namespace UnityEngine.InputSystem
             internal AnyOfButtons(ButtonControl a, ButtonControl b) { _a = a; _b = b; }
             public override bool isPressed => _a.isPressed || _b.isPressed;
             public override bool wasPressedThisFrame => _a.wasPressedThisFrame || _b.wasPressedThisFrame;
-            public override bool wasReleasedThisFrame => _a.wasReleasedThisFrame || _b.wasReleasedThisFrame;
         }
     }
 }
@@ -86,13 +69,5 @@ namespace UnityEngine.InputSystem.Controls
 
         public virtual bool isPressed => PressedFrame == Time.frameCount;
         public virtual bool wasPressedThisFrame => PressedFrame == Time.frameCount;
-        public virtual bool wasReleasedThisFrame => PressedFrame == Time.frameCount - 1;
-    }
-
-    public class KeyControl : ButtonControl
-    {
-        internal KeyControl(Key key) { keyCode = key; }
-
-        public Key keyCode { get; }
     }
 }

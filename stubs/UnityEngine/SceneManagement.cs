@@ -2,7 +2,6 @@
 // sceneUnloaded. Plain state only.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using UnityEngine.Events;
 
 namespace UnityEngine.Events
@@ -13,9 +12,9 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Single, Additive }
 
-    public struct Scene : IEquatable<Scene>
+    public struct Scene
     {
         private readonly int _handle;
 
@@ -26,16 +25,7 @@ namespace UnityEngine.SceneManagement
         private SceneManager.SceneData Data => SceneManager.Get(_handle);
 
         public string path => Data?.Path ?? "";
-        public string name => Data?.Name ?? "";
         public bool isLoaded => Data != null && Data.Loaded;
-        public bool IsValid() => Data != null;
-
-        public GameObject[] GetRootGameObjects()
-        {
-            var roots = new List<GameObject>();
-            GetRootGameObjects(roots);
-            return roots.ToArray();
-        }
 
         public void GetRootGameObjects(List<GameObject> rootGameObjects)
         {
@@ -44,12 +34,6 @@ namespace UnityEngine.SceneManagement
                 if (o is GameObject go && go && go.transform.parent == null && go.SceneHandle == _handle)
                     rootGameObjects.Add(go);
         }
-
-        public bool Equals(Scene other) => _handle == other._handle;
-        public override bool Equals(object other) => other is Scene s && Equals(s);
-        public override int GetHashCode() => _handle;
-        public static bool operator ==(Scene lhs, Scene rhs) => lhs._handle == rhs._handle;
-        public static bool operator !=(Scene lhs, Scene rhs) => lhs._handle != rhs._handle;
     }
 
     public static class SceneManager
@@ -57,7 +41,6 @@ namespace UnityEngine.SceneManagement
         internal sealed class SceneData
         {
             internal string Path;
-            internal string Name;
             internal bool Loaded;
         }
 
@@ -71,10 +54,10 @@ namespace UnityEngine.SceneManagement
         static SceneManager()
         {
             DontDestroyOnLoadHandle = _nextHandle++;
-            Scenes[DontDestroyOnLoadHandle] = new SceneData { Path = "", Name = "DontDestroyOnLoad", Loaded = true };
+            Scenes[DontDestroyOnLoadHandle] = new SceneData { Path = "", Loaded = true };
             // Unity always has one scene open; before the host loads one it is an unsaved, empty scene.
             _active = _nextHandle++;
-            Scenes[_active] = new SceneData { Path = "", Name = "", Loaded = true };
+            Scenes[_active] = new SceneData { Path = "", Loaded = true };
             LoadedOrder.Add(_active);
         }
 
@@ -82,7 +65,6 @@ namespace UnityEngine.SceneManagement
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         public static int sceneCount => LoadedOrder.Count;
 
@@ -97,25 +79,22 @@ namespace UnityEngine.SceneManagement
         {
             if (mode == LoadSceneMode.Single)
             {
+                var roots = new List<GameObject>();
                 foreach (int h in LoadedOrder.ToArray())
                 {
                     var old = new Scene(h);
-                    foreach (GameObject root in old.GetRootGameObjects()) Object.DestroyImmediate(root);
+                    old.GetRootGameObjects(roots);
+                    foreach (GameObject root in roots) Object.DestroyImmediate(root);
                     Scenes[h].Loaded = false;
                     LoadedOrder.Remove(h);
                     sceneUnloaded?.Invoke(old);
                 }
             }
             int handle = _nextHandle++;
-            Scenes[handle] = new SceneData { Path = scenePath, Name = Path.GetFileNameWithoutExtension(scenePath), Loaded = true };
+            Scenes[handle] = new SceneData { Path = scenePath, Loaded = true };
             LoadedOrder.Add(handle);
-            Scene previous = GetActiveScene();
             var scene = new Scene(handle);
-            if (mode == LoadSceneMode.Single)
-            {
-                _active = handle;
-                activeSceneChanged?.Invoke(previous, scene);
-            }
+            if (mode == LoadSceneMode.Single) _active = handle;
             int wasActive = _active;
             _active = handle;
             build?.Invoke(scene);

@@ -1,14 +1,11 @@
 // Stand-in for TextMeshPro (TMPro): the input field. Plain state only, no text layout or drawing.
-using UnityEngine.UI;
+using UnityEngine;
 
 namespace TMPro
 {
-    public class TMP_InputField : Selectable
+    // Nothing here types, so the field is never focused.
+    public class TMP_InputField : MonoBehaviour
     {
-        bool m_HasFocus;
-
-        public bool isFocused => m_HasFocus;
-
-        public void ActivateInputField() => m_HasFocus = true;
+        public bool isFocused { get; }
     }
 }

@@ -4,12 +4,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    // What SubsystemManager lists.
     public interface ISubsystem
     {
-        bool running { get; }
-        void Start();
-        void Stop();
-        void Destroy();
     }
 
     public static class SubsystemManager
@@ -35,6 +32,5 @@ namespace UnityEngine.XR
         public bool running { get; private set; }
         public void Start() => running = true;
         public void Stop() => running = false;
-        public void Destroy() => running = false;
     }
 }
