@@ -3,7 +3,6 @@
 // changes the system, as Unity's struct views do; emitted particles are held in a list; nothing is simulated or drawn.
 using System;
 using System.Collections.Generic;
-using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
