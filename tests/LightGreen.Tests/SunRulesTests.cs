@@ -26,7 +26,7 @@ public class SunRulesTests : IDisposable
     public SunRulesTests()
     {
         Plugin.Log = new ManualLogSource("LightGreen");
-        Settings.Bind(new ConfigFile(_config, false));
+        Settings.Bind(new ConfigFile(_config));
         Settings.TransitionSeconds.Value = 0f;
         _sun = new GameObject("Sun").AddComponent<Light>();
         _sun.type = LightType.Directional;

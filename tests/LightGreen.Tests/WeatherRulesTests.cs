@@ -20,7 +20,7 @@ public class WeatherRulesTests : IDisposable
     public WeatherRulesTests()
     {
         Plugin.Log = new ManualLogSource("LightGreen");
-        Settings.Bind(new ConfigFile(_config, false));
+        Settings.Bind(new ConfigFile(_config));
         Weather.Start(_notices.Add);
     }
 

@@ -29,8 +29,8 @@ namespace BepInEx.Configuration
         /// <summary>Raised after a value of any entry of this file changed.</summary>
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        /// <summary>Reads the file when there is one. Every caller here passes false for saveOnInit: the first Bind writes the file.</summary>
-        public ConfigFile(string configPath, bool saveOnInit)
+        /// <summary>Reads the file when there is one; the first Bind writes it.</summary>
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             if (File.Exists(ConfigFilePath)) Reload();
