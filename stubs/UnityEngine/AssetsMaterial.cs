@@ -54,39 +54,17 @@ namespace UnityEngine
         }
 
         public static void SetGlobalTexture(int nameID, Texture value) => GlobalTextures[nameID] = value;
-        public static void SetGlobalTexture(string name, Texture value) => SetGlobalTexture(PropertyToID(name), value);
-        public static Texture GetGlobalTexture(int nameID) => GlobalTextures.TryGetValue(nameID, out Texture t) ? t : null;
-        public static Texture GetGlobalTexture(string name) => GetGlobalTexture(PropertyToID(name));
+        public static Texture GetGlobalTexture(string name) => GlobalTextures.TryGetValue(PropertyToID(name), out Texture t) ? t : null;
 
         public int FindPropertyIndex(string propertyName) => _propertyNames.IndexOf(propertyName);
 
-        public ShaderPropertyType GetPropertyType(int propertyIndex)
-        {
-            if (propertyIndex < 0 || propertyIndex >= _propertyTypes.Count)
-                throw new ArgumentOutOfRangeException(nameof(propertyIndex));
-            return _propertyTypes[propertyIndex];
-        }
+        public ShaderPropertyType GetPropertyType(int propertyIndex) => _propertyTypes[propertyIndex];
 
-        // The declared type of a property id, if this shader declares it.
-        internal bool TryGetDeclared(int nameID, out ShaderPropertyType type)
-        {
-            for (int i = 0; i < _propertyNames.Count; i++)
-            {
-                if (PropertyToID(_propertyNames[i]) == nameID)
-                {
-                    type = _propertyTypes[i];
-                    return true;
-                }
-            }
-            type = default;
-            return false;
-        }
+        internal bool Declares(int nameID) => _propertyNames.Exists(n => PropertyToID(n) == nameID);
     }
 
     public class Material : Object
     {
-        private Shader _shader;
-        private int _renderQueue = -1;
         // Floats and integers share one slot, as colours and vectors do.
         private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         private readonly Dictionary<int, Vector4> _vectors = new Dictionary<int, Vector4>();
@@ -95,43 +73,26 @@ namespace UnityEngine
 
         public Material(Shader shader)
         {
-            _shader = shader;
+            this.shader = shader;
         }
 
         public Material(Material source)
         {
             name = source.name;
-            _shader = source._shader;
-            _renderQueue = source._renderQueue;
+            shader = source.shader;
+            renderQueue = source.renderQueue;
             foreach (var kv in source._floats) _floats[kv.Key] = kv.Value;
             foreach (var kv in source._vectors) _vectors[kv.Key] = kv.Value;
             foreach (var kv in source._textures) _textures[kv.Key] = kv.Value;
             _keywords.AddRange(source._keywords);
         }
 
-        public Shader shader
-        {
-            get => _shader;
-            set => _shader = value;
-        }
+        public Shader shader { get; }
 
-        // -1 stands for the shader's queue, which is Geometry (2000) here.
-        public int renderQueue
-        {
-            get => _renderQueue >= 0 ? _renderQueue : 2000;
-            set => _renderQueue = value < 0 ? -1 : value;
-        }
+        // Until it is set, the shader's queue, which is Geometry (2000) here.
+        public int renderQueue { get; set; } = 2000;
 
-        public string[] shaderKeywords
-        {
-            get => _keywords.ToArray();
-            set
-            {
-                _keywords.Clear();
-                if (value == null) return;
-                foreach (string k in value) if (!string.IsNullOrEmpty(k) && !_keywords.Contains(k)) _keywords.Add(k);
-            }
-        }
+        public string[] shaderKeywords => _keywords.ToArray();
 
         public void EnableKeyword(string keyword)
         {
@@ -141,30 +102,10 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
-        private bool Declared(int nameID, out ShaderPropertyType type)
-        {
-            type = default;
-            return _shader != null && _shader.TryGetDeclared(nameID, out type);
-        }
-
-        public bool HasProperty(int nameID) =>
-            Declared(nameID, out _) || _floats.ContainsKey(nameID) || _vectors.ContainsKey(nameID) || _textures.ContainsKey(nameID);
+        // A property the shader declares, or one that has been given a value.
+        public bool HasProperty(int nameID) => (shader != null && shader.Declares(nameID))
+            || _floats.ContainsKey(nameID) || _vectors.ContainsKey(nameID) || _textures.ContainsKey(nameID);
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-
-        public bool HasFloat(int nameID) => Declared(nameID, out var t)
-            ? t == ShaderPropertyType.Float || t == ShaderPropertyType.Range
-            : _floats.ContainsKey(nameID);
-        public bool HasFloat(string name) => HasFloat(Shader.PropertyToID(name));
-        public bool HasInteger(int nameID) => Declared(nameID, out var t) && t == ShaderPropertyType.Int;
-        public bool HasInteger(string name) => HasInteger(Shader.PropertyToID(name));
-        public bool HasColor(int nameID) => Declared(nameID, out var t) ? t == ShaderPropertyType.Color : _vectors.ContainsKey(nameID);
-        public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
-        public bool HasVector(int nameID) => Declared(nameID, out var t)
-            ? t == ShaderPropertyType.Vector || t == ShaderPropertyType.Color
-            : _vectors.ContainsKey(nameID);
-        public bool HasVector(string name) => HasVector(Shader.PropertyToID(name));
-        public bool HasTexture(int nameID) => Declared(nameID, out var t) ? t == ShaderPropertyType.Texture : _textures.ContainsKey(nameID);
-        public bool HasTexture(string name) => HasTexture(Shader.PropertyToID(name));
 
         public float GetFloat(int nameID) => _floats.TryGetValue(nameID, out float v) ? v : 0f;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
@@ -172,9 +113,7 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
 
         public int GetInteger(int nameID) => (int)GetFloat(nameID);
-        public int GetInteger(string name) => GetInteger(Shader.PropertyToID(name));
         public void SetInteger(int nameID, int value) => _floats[nameID] = value;
-        public void SetInteger(string name, int value) => SetInteger(Shader.PropertyToID(name), value);
 
         public Color GetColor(int nameID) => _vectors.TryGetValue(nameID, out Vector4 v) ? (Color)v : default;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
@@ -182,14 +121,12 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
 
         public Vector4 GetVector(int nameID) => _vectors.TryGetValue(nameID, out Vector4 v) ? v : default;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public void SetVector(int nameID, Vector4 value) => _vectors[nameID] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
 
         public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out Texture t) ? t : null;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
+        public void SetTexture(string name, Texture value) => _textures[Shader.PropertyToID(name)] = value;
     }
 
     public sealed class MaterialPropertyBlock
@@ -208,17 +145,11 @@ namespace UnityEngine
         public bool HasColor(int nameID) => _vectors.ContainsKey(nameID);
         public bool HasColor(string name) => HasColor(Shader.PropertyToID(name));
         public bool HasTexture(int nameID) => _textures.ContainsKey(nameID);
-        public bool HasTexture(string name) => HasTexture(Shader.PropertyToID(name));
 
-        public Color GetColor(int nameID) => _vectors.TryGetValue(nameID, out Vector4 v) ? (Color)v : default;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
+        public Color GetColor(string name) => _vectors.TryGetValue(Shader.PropertyToID(name), out Vector4 v) ? (Color)v : default;
         public void SetColor(int nameID, Color value) => _vectors[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
 
-        public Texture GetTexture(int nameID) => _textures.TryGetValue(nameID, out Texture t) ? t : null;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => _textures[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
 
         // For Renderer.Get/SetPropertyBlock: replaces the target's values with this block's.
         internal void CopyTo(MaterialPropertyBlock target)
