@@ -1,44 +1,31 @@
-// Stand-in for UnityEngine's Bounds: a plain axis-aligned box (centre and extents).
+// Stand-in for UnityEngine's Bounds: a plain axis-aligned box (centre and half size) that can grow to take in another.
 using System;
 
 namespace UnityEngine
 {
     public struct Bounds
     {
-        private Vector3 m_Center;
-        private Vector3 m_Extents;
+        private Vector3 _center;
+        private Vector3 _halfSize;
 
         public Bounds(Vector3 center, Vector3 size)
         {
-            m_Center = center;
-            m_Extents = size * 0.5f;
+            _center = center;
+            _halfSize = size * 0.5f;
         }
 
-        public Vector3 center { get => m_Center; set => m_Center = value; }
-        public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-        public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-        public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-        public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
-
-        public void SetMinMax(Vector3 min, Vector3 max)
-        {
-            m_Extents = (max - min) * 0.5f;
-            m_Center = min + m_Extents;
-        }
-
-        public void Encapsulate(Vector3 point)
-        {
-            Vector3 lo = min, hi = max;
-            SetMinMax(new Vector3(Math.Min(lo.x, point.x), Math.Min(lo.y, point.y), Math.Min(lo.z, point.z)),
-                      new Vector3(Math.Max(hi.x, point.x), Math.Max(hi.y, point.y), Math.Max(hi.z, point.z)));
-        }
+        public Vector3 center => _center;
+        public Vector3 size => _halfSize * 2f;
+        public Vector3 min => _center - _halfSize;
+        public Vector3 max => _center + _halfSize;
 
         public void Encapsulate(Bounds bounds)
         {
-            Encapsulate(bounds.min);
-            Encapsulate(bounds.max);
+            Vector3 lo = min, hi = max, otherLo = bounds.min, otherHi = bounds.max;
+            lo = new Vector3(Math.Min(lo.x, otherLo.x), Math.Min(lo.y, otherLo.y), Math.Min(lo.z, otherLo.z));
+            hi = new Vector3(Math.Max(hi.x, otherHi.x), Math.Max(hi.y, otherHi.y), Math.Max(hi.z, otherHi.z));
+            _halfSize = (hi - lo) * 0.5f;
+            _center = lo + _halfSize;
         }
-
-        public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
     }
 }
