@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's scene components and settings (Camera, Light, Renderer and its kinds, Canvas,
-// CanvasGroup, Terrain, RenderSettings, SystemInfo): plain state only, no rendering.
+// Terrain, RenderSettings, SystemInfo, Physics): plain state only, no rendering.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Experimental.Rendering;
@@ -7,19 +7,19 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
+    // Game is not 0, so camera data that is reset (0) is not taken for the game's camera.
+    public enum CameraType { Game = 1 }
 
     public class Camera : Behaviour
     {
-        public CameraType cameraType { get; set; } = CameraType.Game;
         public bool stereoEnabled { get; set; }
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4 }
+    public enum LightType { Spot, Directional, Point }
 
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightShadows { None, Soft }
 
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
+    public enum LightRenderMode { ForcePixel }
 
     public class Light : Behaviour
     {
@@ -28,46 +28,32 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
+        public float innerSpotAngle { get; set; }
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
+        public float shadowStrength { get; set; }
         public LightRenderMode renderMode { get; set; }
     }
 
     public class Renderer : Component
     {
-        private Material[] _materials = new Material[0];
         private MaterialPropertyBlock _block;
 
         public bool enabled { get; set; } = true;
 
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public ShadowCastingMode shadowCastingMode { get; set; }
 
-        public bool receiveShadows { get; set; } = true;
+        public bool receiveShadows { get; set; }
 
         // Set by whoever builds the scene; nothing is measured.
         public Bounds bounds { get; set; }
 
-        public Material sharedMaterial
-        {
-            get => _materials.Length > 0 ? _materials[0] : null;
-            set
-            {
-                if (_materials.Length == 0) _materials = new Material[1];
-                _materials[0] = value;
-            }
-        }
-
-        public Material[] sharedMaterials
-        {
-            get => (Material[])_materials.Clone();
-            set => _materials = value != null ? (Material[])value.Clone() : new Material[0];
-        }
+        // One material per renderer here.
+        public Material sharedMaterial { get; set; }
 
         public void GetSharedMaterials(List<Material> m)
         {
             m.Clear();
-            m.AddRange(_materials);
+            if (sharedMaterial is not null) m.Add(sharedMaterial);
         }
 
         public bool HasPropertyBlock() => _block != null && !_block.isEmpty;
@@ -127,7 +113,7 @@ namespace UnityEngine
         public static Material skybox { get; set; }
         public static Color fogColor { get; set; }
         public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
+        public static float fogEndDistance { get; set; }
         public static SphericalHarmonicsL2 ambientProbe { get; set; }
     }
 
@@ -136,7 +122,7 @@ namespace UnityEngine
         public static bool IsFormatSupported(GraphicsFormat format, GraphicsFormatUsage usage) => true;
     }
 
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { Ignore }
 
     public struct RaycastHit
     {

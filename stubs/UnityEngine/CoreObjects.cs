@@ -8,23 +8,16 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    [Flags]
+    // Set by the plugin and read by nothing here; 0 is no flags.
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61,
+        DontSave = 1,
+        HideAndDontSave,
     }
 
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
+    public enum FindObjectsInactive { Exclude, Include }
 
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -75,11 +68,7 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => DestroyNow(obj);
 
-        public static void Destroy(Object obj, float t) => DestroyNow(obj);
-
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
 
         private static void DestroyNow(Object obj)
         {
@@ -126,8 +115,6 @@ namespace UnityEngine
             return all.Length > 0 ? all[0] : null;
         }
 
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
-
         // Calls a Unity message (Awake, OnDestroy, ...) by reflection, if the object's class declares one.
         internal static void SendMessageTo(object target, string message)
         {
@@ -150,10 +137,6 @@ namespace UnityEngine
         private bool _activeSelf = true;
         internal int SceneHandle;
 
-        public GameObject() : this("New Game Object") { }
-
-        public GameObject(string name) : this(name, Type.EmptyTypes) { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -165,12 +148,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)_components[0];
-
-        public GameObject gameObject => this;
-
-        public int layer { get; set; }
-
-        public string tag { get; set; } = "Untagged";
 
         public bool activeSelf => _activeSelf;
 
@@ -230,13 +207,11 @@ namespace UnityEngine
 
         internal void DetachComponent(Component component) => _components.Remove(component);
 
-        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
-
-        public Component GetComponent(Type type)
+        public T GetComponent<T>()
         {
             foreach (Component c in _components)
-                if (type.IsInstanceOfType(c) && !c.Destroyed) return c;
-            return null;
+                if (c is T t && !c.Destroyed) return t;
+            return default;
         }
 
         public bool TryGetComponent<T>(out T component)
@@ -245,29 +220,11 @@ namespace UnityEngine
             return component != null;
         }
 
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            GetComponents(list);
-            return list.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            foreach (Component c in _components)
-                if (c is T t && !c.Destroyed) results.Add(t);
-        }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             foreach (T t in GetComponentsInChildren<T>(includeInactive)) return t;
             return default;
         }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -275,8 +232,6 @@ namespace UnityEngine
             GetComponentsInChildren(includeInactive, list);
             return list.ToArray();
         }
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
@@ -293,28 +248,16 @@ namespace UnityEngine
                 Collect(child.gameObject, includeInactive, results);
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
-        public T GetComponentInParent<T>(bool includeInactive)
+        // The nearest on this object or a parent, among the active ones.
+        public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.parent)
             {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
+                if (!t.gameObject.activeInHierarchy) continue;
                 T found = t.gameObject.GetComponent<T>();
                 if (found != null) return found;
             }
             return default;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                list.AddRange(t.gameObject.GetComponents<T>());
-            }
-            return list.ToArray();
         }
 
         internal override void OnDestroying()
@@ -341,12 +284,6 @@ namespace UnityEngine
 
         public Transform transform => _gameObject.transform;
 
-        public string tag
-        {
-            get => _gameObject.tag;
-            set => _gameObject.tag = value;
-        }
-
         internal override string GetName() => _gameObject != null ? _gameObject.name : base.GetName();
         internal override void SetName(string value)
         {
@@ -355,19 +292,11 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => _gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => _gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => _gameObject.GetComponents(results);
-        public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => _gameObject.GetComponentsInChildren(results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _gameObject.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => _gameObject.GetComponentsInParent<T>(includeInactive);
 
         // Destroyed on its own: leaves its GameObject.
         internal override void OnDestroying()
@@ -394,14 +323,12 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
+        public bool useGUILayout { get; set; }
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
     public static class Resources

@@ -60,21 +60,6 @@ namespace UnityEngine
             return n;
         }
 
-        // A child by name, or a path of names separated by '/'.
-        public Transform Find(string n)
-        {
-            Transform current = this;
-            foreach (string part in n.Split('/'))
-            {
-                Transform next = null;
-                foreach (Transform c in current.Children)
-                    if (c.name == part) { next = c; break; }
-                if (next == null) return null;
-                current = next;
-            }
-            return current;
-        }
-
         public bool IsChildOf(Transform p)
         {
             for (Transform t = this; t != null; t = t._parent)
@@ -107,7 +92,6 @@ namespace UnityEngine
 
         public Vector3 forward => Rotate(rotation, new Vector3(0f, 0f, 1f));
         public Vector3 up => Rotate(rotation, new Vector3(0f, 1f, 0f));
-        public Vector3 right => Rotate(rotation, new Vector3(1f, 0f, 0f));
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -172,9 +156,9 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
 
-        // The rectangle in local space: the parent's size between the anchors plus sizeDelta, placed by the pivot.
+        // The rectangle in local space: the parent's size between the anchors plus sizeDelta, centred on the pivot,
+        // which is the middle here.
         public Rect rect
         {
             get
@@ -188,7 +172,7 @@ namespace UnityEngine
                 }
                 float w = pw * (anchorMax.x - anchorMin.x) + sizeDelta.x;
                 float h = ph * (anchorMax.y - anchorMin.y) + sizeDelta.y;
-                return new Rect(-pivot.x * w, -pivot.y * h, w, h);
+                return new Rect(-0.5f * w, -0.5f * h, w, h);
             }
         }
     }

@@ -41,13 +41,13 @@ public class LightsTests
         using var run = new HostRun().Run(Forest, "effect cart on");
         GameObject lamps = Object.FindAnyObjectByType<GolfCartVfx>().HeadlightsContainer;
         Assert.Equal(2, Lit().Count(l => l.type == LightType.Spot));
-        Assert.False(lamps.GetComponentInChildren<Light>().enabled);
+        Assert.False(lamps.GetComponentInChildren<Light>(true).enabled);
 
         ((UniversalRenderPipelineAsset)GraphicsSettings.defaultRenderPipeline).additionalLightsRenderingMode = LightRenderingMode.Disabled;
         run.Run("wait 0.1");
         Assert.Empty(Lit());
-        Assert.True(lamps.GetComponentInChildren<Light>().enabled);
-        Assert.True(lamps.GetComponentsInChildren<MeshRenderer>().All(cone => cone.enabled));
+        Assert.True(lamps.GetComponentInChildren<Light>(true).enabled);
+        Assert.True(lamps.GetComponentsInChildren<MeshRenderer>(true).All(cone => cone.enabled));
     }
 
     [Fact]
