@@ -45,10 +45,12 @@ namespace UnityEngine
             return from + (to - from) * (t * t * (3f - 2f * t));
         }
 
+        // A step of at most maxDelta from current toward target; target itself once it is that near.
         public static float MoveTowards(float current, float target, float maxDelta)
         {
-            if (Math.Abs(target - current) <= maxDelta) return target;
-            return current + Math.Sign(target - current) * maxDelta;
+            float gap = target - current;
+            if (Math.Abs(gap) <= maxDelta) return target;
+            return gap > 0f ? current + maxDelta : current - maxDelta;
         }
 
         // Equal, or apart by less than a millionth of the larger of the two.

@@ -16,7 +16,8 @@ namespace UnityEngine
 
         private static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        // A turn of angle degrees about axis.
+        internal static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             Vector3 n = axis.normalized;
             if (n == Vector3.zero) return identity;
@@ -120,16 +121,12 @@ namespace UnityEngine
             a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
             a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
 
+        // Turns the point by the rotation: with u the rotation's vector part, p + 2w(u x p) + 2u x (u x p).
         public static Vector3 operator *(Quaternion rotation, Vector3 point)
         {
-            float x = rotation.x * 2f, y = rotation.y * 2f, z = rotation.z * 2f;
-            float xx = rotation.x * x, yy = rotation.y * y, zz = rotation.z * z;
-            float xy = rotation.x * y, xz = rotation.x * z, yz = rotation.y * z;
-            float wx = rotation.w * x, wy = rotation.w * y, wz = rotation.w * z;
-            return new Vector3(
-                (1f - (yy + zz)) * point.x + (xy - wz) * point.y + (xz + wy) * point.z,
-                (xy + wz) * point.x + (1f - (xx + zz)) * point.y + (yz - wx) * point.z,
-                (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
+            var u = new Vector3(rotation.x, rotation.y, rotation.z);
+            Vector3 t = Vector3.Cross(u, point) * 2f;
+            return point + t * rotation.w + Vector3.Cross(u, t);
         }
 
         // As in Unity, == takes rotations whose dot product is within a millionth of 1 as the same; Equals is exact.
