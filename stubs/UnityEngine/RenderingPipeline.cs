@@ -122,8 +122,7 @@ namespace UnityEngine.Rendering
 
     public enum ShadowCastingMode
     {
-        Off,
-        On
+        Off
     }
 
     // The plugin stores these as numbers in a material's blend settings, so they keep Unity's numbers.
