@@ -145,6 +145,8 @@ namespace LightGreen.Core
             // The stock value must be read before the write below, or the written value would be
             // recorded as stock.
             float stock = StockFloat(m, property);
+            // An integer property holds the rounded value, so that is what the origin is kept under.
+            if (IsInteger(m, property)) value = Mathf.RoundToInt(value);
             // Writing the stock value itself is not recorded as an origin.
             if (value != stock) Remember(_floatOrigins, property, value, stock);
             WriteFloat(m, property, value);

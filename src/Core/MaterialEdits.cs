@@ -158,6 +158,8 @@ internal sealed class MaterialEdits
         if (!m.HasProperty(id)) return;
         Stock s = For(m);
         if (!s.Floats.TryGetValue(id, out float was)) s.Floats[id] = was = ReadFloat(m, id);
+        // An integer slot holds the rounded value, so that is what the origin is kept under.
+        if (IsInteger(m, id)) value = Mathf.RoundToInt(value);
         // Writing the stock value itself records no origin.
         if (value != was) Remember(_floatOrigins, id, value, was);
         WriteFloat(m, id, value);

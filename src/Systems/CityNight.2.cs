@@ -76,7 +76,6 @@ internal sealed class CityNight : IFeature, IMapAware
         _lampSweep.Stop();
         _scanned = false;
         _logged = false;
-        _skipped = 0;
     }
 
     private readonly MaterialEdits _edits = new();

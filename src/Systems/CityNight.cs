@@ -150,8 +150,8 @@ internal sealed class CityNight : IFeature, IMapAware
     }
 
     /// <summary>
-    /// Keeps _checked, _glowing and the material edits, and keeps the old lamps requested until a
-    /// new walk finishes. With _scanned false, the next Update scans again and restarts the lamp
+    /// Keeps _checked with its count of materials left dark, _glowing, a stored failure and the
+    /// material edits, and keeps the old lamps requested until a new walk finishes. With _scanned false, the next Update scans again and restarts the lamp
     /// walk.
     /// </summary>
     internal void Rescan()
@@ -159,10 +159,8 @@ internal sealed class CityNight : IFeature, IMapAware
         _sweep.Stop();
         StopLampWalk();
         _lampsReady = false;
-        _sharedFailure = null;
         _scanned = false;
         _logged = false;
-        _skipped = 0;
     }
 
     void OnSharedMaterial(Material m)

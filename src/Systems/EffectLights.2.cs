@@ -65,7 +65,7 @@ internal sealed class EffectLights : IFeature
         [VfxType.IcyTail] = new EffectLook { Color = Ice, Intensity = 8f, Range = 8f, Seconds = 0.35f, Priority = 2f },
         [VfxType.BulletShot] = new EffectLook { Color = Laser, Intensity = 8f, Range = 8f, Seconds = 0.15f, Priority = 2f },
         [VfxType.FireEmbers] = new EffectLook { Color = Fire, Intensity = 4f, Range = 6f, Seconds = 0.25f, Follows = true, Priority = 1f },
-        [VfxType.IcyBurstParticles] = new EffectLook { Color = Fire, Intensity = 2.5f, Range = 4f, Seconds = 0.25f, Follows = true, Priority = 1f },
+        [VfxType.IcyBurstParticles] = new EffectLook { Color = Ice, Intensity = 2.5f, Range = 4f, Seconds = 0.25f, Follows = true, Priority = 1f },
         [VfxType.IcyBurstIceRegenParticles] = new EffectLook { Color = Ice, Intensity = 2.5f, Range = 4f, Seconds = 0.25f, Follows = true, Priority = 1f },
     };
 
@@ -175,9 +175,9 @@ internal sealed class EffectLights : IFeature
                 {
                     level *= 1f - (now - e.Stopped) / e.Look.Seconds;
                 }
-                // Fifteen seconds at most: should a stop ever go undetected, the follower
-                // cannot light the street forever.
-                if (level <= 0f || now - e.Start > 15f)
+                // A finished fade ends the entry; the rise from zero does not. Fifteen seconds at
+                // most: should a stop ever go undetected, the follower cannot light the street forever.
+                if ((e.Stopped >= 0f && level <= 0f) || now - e.Start > 15f)
                 {
                     _active.RemoveAt(i);
                     continue;

@@ -269,6 +269,8 @@ namespace LightGreen.Systems
         {
             if (_root != null) Object.Destroy(_root);
             _root = null;
+            // New lights have nothing written yet, so every slot must write every property.
+            System.Array.Clear(_slots, 0, Size);
         }
 
         /// <summary>

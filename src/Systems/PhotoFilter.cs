@@ -207,8 +207,10 @@ namespace LightGreen.Systems
         {
             if (_lut != null) UnityEngine.Object.Destroy(_lut);
             _lut = null;
-            // A size of 0 makes the next Start create the texture again.
+            // A size of 0 makes the next Start create the texture again; a job still running has
+            // no texture to go to.
             _lutSize = 0;
+            _job = null;
         }
     }
 }
