@@ -386,7 +386,7 @@ namespace LightGreen
             // Read every frame, so changing TimingLog takes effect at once.
             WorkTiming.LogLongFrames = Settings.TimingLog.Value;
             WorkTiming.NextFrame();
-            var housekeepingStopwatch = WorkTiming.Now;
+            var housekeepingStarted = WorkTiming.Now;
             // One try fences all of the housekeeping. The order is: due notices, a due save, the
             // outside-edit check (which waits while a save is pending), the preset and filter
             // polls, VR, then the keys.
@@ -419,7 +419,7 @@ namespace LightGreen
             }
             // Only the housekeeping is timed; the Apply or Restore below isn't counted under this
             // part.
-            WorkTiming.Add(HousekeepingTiming, housekeepingStopwatch);
+            WorkTiming.Add(HousekeepingTiming, housekeepingStarted);
 
             // My look while it is on, the game's own otherwise.
             if (Settings.Enabled.Value && VisualsOn)
