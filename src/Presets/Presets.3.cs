@@ -535,7 +535,7 @@ internal sealed class JsonFile
         // newer time.
         _readWriteTime = File.GetLastWriteTimeUtc(Path);
         // 4194304 bytes is 4 MB, the most read from the JSON.
-        return Json.Parse(SafeFile.ReadText(Path, 4194304L));
+        return Json.Parse(SafeFile.ReadText(Path, SafeFile.MaxSettingsBytes));
     }
 
     internal void Write(object value)

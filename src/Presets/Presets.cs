@@ -51,7 +51,7 @@ namespace LightGreen.Presets
             // counts as read and is not reported as edited again until it really changes.
             readWriteTime = File.GetLastWriteTimeUtc(Path);
             // The second argument passed to SafeFile is 4L << 20, that is 4,194,304 bytes.
-            return Json.Parse(SafeFile.ReadText(Path, 4L << 20));
+            return Json.Parse(SafeFile.ReadText(Path, SafeFile.MaxSettingsBytes));
         }
 
         /// <summary>
@@ -949,7 +949,7 @@ namespace LightGreen.Presets
         /// <summary>The .cube's contents.</summary>
         internal static CubeLut ReadCube(string path)
         {
-            using StreamReader reader = SafeFile.OpenText(path, 96L << 20);
+            using StreamReader reader = SafeFile.OpenText(path, SafeFile.MaxCubeBytes);
             // Runs on a worker thread from TryGetCube. The reader is disposed when the method
             // returns, after Parse, and the limit passed is 96L << 20, that is 100,663,296 bytes.
             return CubeLut.Parse(reader);
