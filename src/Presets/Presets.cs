@@ -550,7 +550,7 @@ namespace LightGreen.Presets
                 }
                 // A file below version 4 is copied aside first, then replaced and reread, so _file
                 // reflects what is now on disk.
-                if (_file.version < 4)
+                if (_file.version < DefaultFilters.Version)
                 {
                     string backup = Disk.Backup(_file.version);
                     Disk.Write(DefaultFilters.Create());
