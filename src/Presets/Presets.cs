@@ -50,7 +50,7 @@ namespace LightGreen.Presets
             // The time is taken before the text is parsed, so a file that fails to parse still
             // counts as read and is not reported as edited again until it really changes.
             readWriteTime = File.GetLastWriteTimeUtc(Path);
-            // The second argument passed to SafeFile is 4L << 20, that is 4,194,304 bytes.
+            // The limit passed to SafeFile is MaxSettingsBytes, that is 4,194,304 bytes.
             return Json.Parse(SafeFile.ReadText(Path, SafeFile.MaxSettingsBytes));
         }
 
@@ -951,7 +951,7 @@ namespace LightGreen.Presets
         {
             using StreamReader reader = SafeFile.OpenText(path, SafeFile.MaxCubeBytes);
             // Runs on a worker thread from TryGetCube. The reader is disposed when the method
-            // returns, after Parse, and the limit passed is 96L << 20, that is 100,663,296 bytes.
+            // returns, after Parse, and the limit passed is MaxCubeBytes, that is 100,663,296 bytes.
             return CubeLut.Parse(reader);
         }
 
