@@ -15,7 +15,7 @@ namespace LightGreen.Core
         private static bool _cameraBroken;
 
         /// <summary>Whether the game's Explosion flashes setting is off.</summary>
-        internal static bool Off
+        internal static bool ExplosionFlashesOff
         {
             get
             {

@@ -144,7 +144,7 @@ internal sealed class EffectLights : IFeature
             return;
         }
         // With the game's flashes off, flashes last longer and rise more softly.
-        bool goggles = GameFlashes.Off;
+        bool goggles = GameFlashes.ExplosionFlashesOff;
         float now = Time.time;
         // The loop runs backwards so RemoveAt never skips an entry.
         for (int i = _active.Count - 1; i >= 0; i--)

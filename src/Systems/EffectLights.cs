@@ -719,7 +719,7 @@ namespace LightGreen.Systems
             {
                 // With flashes off (or, for VR-soft looks, in VR or with camera flashes off)
                 // the light is halved, eases in and fades over a longer time.
-                bool suppressed = GameFlashes.Off, cameraCardSuppressed = GameFlashes.CameraFlashesOff;
+                bool suppressed = GameFlashes.ExplosionFlashesOff, cameraCardSuppressed = GameFlashes.CameraFlashesOff;
                 // Read once per call so the VR and flash settings are the same for every entry in
                 // this pass.
                 bool vrRuntime = Vr.IsRunning;
@@ -830,7 +830,7 @@ namespace LightGreen.Systems
         {
             if (_fireballs.Count == 0) return;
             // With flashes off or in VR the flicker is dropped and the light stays steady.
-            bool suppressed = GameFlashes.Off || Vr.IsRunning;
+            bool suppressed = GameFlashes.ExplosionFlashesOff || Vr.IsRunning;
             float now = Time.time;
             for (int i = _fireballs.Count - 1; i >= 0; i--)
             {

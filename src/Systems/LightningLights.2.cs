@@ -92,7 +92,7 @@ namespace LightGreen.Systems
             if (_active.Count == 0) return;
 
             // In VR, or with the game's flashes turned off, a strike fades gently instead of flickering.
-            bool gentle = vrRunning || GameFlashes.Off;
+            bool gentle = vrRunning || GameFlashes.ExplosionFlashesOff;
             // Seated in VR, a flicker on that scale is enough to make you ill. Keep it, just not in your face.
             if (vrRunning) strength *= 0.5f;
             float now = Time.time;

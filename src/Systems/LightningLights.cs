@@ -127,7 +127,7 @@ namespace LightGreen.Systems
 
             // VR both halves the strength and forces the gentle curve, whose peak is itself 0.5:
             // at strength 1 the ground light tops out at 24 × 0.5 × 0.5 = 6.
-            bool gentle = vrRunning || GameFlashes.Off;
+            bool gentle = vrRunning || GameFlashes.ExplosionFlashesOff;
             if (vrRunning) strength *= 0.5f;
             float now = Time.time;
             // Walks backwards so RemoveAt does not shift strikes that have not been visited yet.
