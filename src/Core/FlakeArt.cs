@@ -71,9 +71,9 @@ namespace LightGreen.Core
                 // Projects the point onto the unit direction (0.6, -0.8), scaled by the edge, so
                 // the bluish frost, with red and green lowered, builds up across one side of each
                 // flake.
-                float angle = (x * 0.6f - y * 0.8f) / Math.Max(edge, 1e-3f);
-                float frost = Smooth(0.25f, 0.55f, angle) * 0.55f
-                            + Smooth(0.60f, 0.85f, angle) * 0.45f;
+                float along = (x * 0.6f - y * 0.8f) / Math.Max(edge, 1e-3f);
+                float frost = Smooth(0.25f, 0.55f, along) * 0.55f
+                            + Smooth(0.60f, 0.85f, along) * 0.45f;
 
                 float r = Lerp(1.00f, 0.80f, frost);
                 float g = Lerp(1.00f, 0.88f, frost);
