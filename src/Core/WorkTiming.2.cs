@@ -136,11 +136,11 @@ namespace LightGreen.Core
             // A long frame: past 2.5x the usual one and at least 6 ms past it. Only frames that aren't long move
             // the usual one.
             double slow = Math.Max(_usualMs * 2.5, _usualMs + 6.0);
-            bool wontTell = frameMs > slow && LogLongFrames;
+            bool longFrame = frameMs > slow && LogLongFrames;
             // The frameMs > 0 check keeps a zero first-frame figure out of the average.
             if (frameMs <= slow && frameMs > 0)
                 _usualMs += (frameMs - _usualMs) * 0.002;
-            if (wontTell)
+            if (longFrame)
             {
                 _long++;
                 if (frameMs > _longestMs)

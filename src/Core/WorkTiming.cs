@@ -141,7 +141,7 @@ internal static class WorkTiming {
         double longCut = Math.Max(_usualMs * 2.5, _usualMs + 6.0);
         // Long frames are counted only when LogLongFrames is on, but the usual interval below
         // adapts either way.
-        bool long_ = frameMs > longCut && LogLongFrames;
+        bool longFrame = frameMs > longCut && LogLongFrames;
         // frameMs > 0 keeps a zero interval from pulling the average down; with a usual 16.7 ms
         // and a 20 ms frame, the average becomes 16.7 + 3.3 * 0.002 ≈ 16.707.
         if (frameMs <= longCut && frameMs > 0) {
@@ -152,7 +152,7 @@ internal static class WorkTiming {
             // lasting 50 ms rate against 16.7 moves it 5% of the gap, about 1.67 ms, each frame.
             if (++_consecutiveLong >= 30) _usualMs += (frameMs - _usualMs) * 0.05;
         }
-        if (long_) {
+        if (longFrame) {
             _long++;
             if (frameMs > _longestMs) {
                 _longestMs = frameMs;
