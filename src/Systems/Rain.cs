@@ -24,7 +24,7 @@ namespace LightGreen.Systems
                 new ParticleLayer.Spec
                 {
                     Name = "near", Width = 30f, Height = 16f, Lift = 4f,
-                    Density = DriftPerKmh, Fall = 8f,
+                    Density = 0.12f, Fall = 8f,
                     MinSize = 0.016f, MaxSize = 0.026f,
                     MaxScreenSize = 0.005f,
                     Alpha = 0.5f, Stretch = 0.06f,
