@@ -461,8 +461,7 @@ namespace LightGreen.Systems
                     pixels[i] = pixels[i + 1] = pixels[i + 2] = 1f;
                     pixels[i + 3] = a;
                 }
-            var tex = TextureArt.Make("LightGreen soft dot", pixels, DotSize);
-            return tex;
+            return TextureArt.Make("LightGreen soft dot", pixels, DotSize);
         }
 
         // ---- state ------------------------------------------------------
