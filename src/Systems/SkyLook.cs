@@ -232,8 +232,8 @@ namespace LightGreen.Systems
 
             if (m.HasProperty("_Cutoff"))
             {
-                float stockCutoff = _sky.StockFloat(m, "_Cutoff"), overcastCutoff = OvercastCloudCutoff;
-                _sky.SetFloat(m, "_Cutoff", Mathf.Lerp(stockCutoff, Mathf.Min(stockCutoff, overcastCutoff), cloudAmount));
+                float stockCutoff = _sky.StockFloat(m, "_Cutoff");
+                _sky.SetFloat(m, "_Cutoff", Mathf.Lerp(stockCutoff, Mathf.Min(stockCutoff, OvercastCloudCutoff), cloudAmount));
             }
 
             if (state.Biome == Biome.City)
@@ -255,13 +255,13 @@ namespace LightGreen.Systems
             float skyNight = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.4f, 1f, night));
             // This factor also dims the sun scatter, and a fully overcast sky keeps 0.1 of both.
             // At night 0.7, skyNight is SmoothStep of 0.5, which is 0.5.
-            float inGame = 1f - SnowSkyBlend * overcast;
+            float starWeather = 1f - SnowSkyBlend * overcast;
             if (m.HasProperty("_StarsExposure"))
             {
                 float stockStars = _sky.StockFloat(m, "_StarsExposure");
                 // The stars move from stock toward skyNight by the sun weight, then are scaled by
-                // the stars setting and by inGame.
-                float stars = Mathf.Lerp(stockStars, skyNight, sun) * Mathf.Max(0f, state.Stars) * inGame;
+                // the stars setting and by starWeather.
+                float stars = Mathf.Lerp(stockStars, skyNight, sun) * Mathf.Max(0f, state.Stars) * starWeather;
                 // A sky with no stock stars keeps none until skyNight rises above zero.
                 _sky.SetFloat(m, "_StarsExposure", stockStars > 0f || skyNight > 0f ? stars : stockStars);
             }
@@ -334,8 +334,8 @@ namespace LightGreen.Systems
                 // back to 1.
                 _sky.SetFloat(m, "_SunScatterIntensity",
                     _sky.StockFloat(m, "_SunScatterIntensity")
-                    * Mathf.Lerp(Mathf.Lerp(1f, GameSunScatter, night), 1f, moonNight)
-                    * inGame);
+                    * Mathf.Lerp(Mathf.Lerp(1f, 0.2f, night), 1f, moonNight)
+                    * starWeather);
             }
 
             // How much the sky came up or down against stock, before the
