@@ -272,7 +272,7 @@ namespace LightGreen.Systems
 
                 var mistColor = MistFog * drawn;
                 mistColor.a = fogColor.a;
-                fogColor = Color.Lerp(fogColor, mistColor, MistFogEnd * overcast * mistLayer);
+                fogColor = Color.Lerp(fogColor, mistColor, 0.7f * overcast * mistLayer);
 
                 _fog.fogColor.Override(fogColor);
                 _fog.fogStart.Override(start);
@@ -284,15 +284,15 @@ namespace LightGreen.Systems
                 _fog.active = false;
             }
 
-            // sunUp is 1 at or below 20° of elevation and 0 at 60° and above, so the flare runs
-            // from full strength low down to 30% overhead. low ramps it from 0 at the horizon to
-            // full at 3°, and holds it at 0 with the sun below the horizon.
-            var sunUp = 1f - Mathf.InverseLerp(20f, 60f, env.SunElevation);
-            var low = Mathf.Clamp01(env.SunElevation / 3f);
+            // sunDown is 1 at or below 20° of elevation and 0 at 60° and above, so the flare runs
+            // from full strength low down to 30% overhead. aboveHorizon ramps it from 0 at the
+            // horizon to full at 3°, and holds it at 0 with the sun below the horizon.
+            var sunDown = 1f - Mathf.InverseLerp(20f, 60f, env.SunElevation);
+            var aboveHorizon = Mathf.Clamp01(env.SunElevation / 3f);
             var lit = 1f - Mathf.Clamp01(env.Darkness);
             // Full overcast leaves 20% of the flare.
-            var nightCover = 1f - NightBloomThreshold * overcast;
-            var flare = vrComfort ? 0f : Settings.LensFlare.Value * time.lensFlare * Mathf.Lerp(0.3f, 1f, sunUp) * low * lit * nightCover;
+            var cloudCover = 1f - 0.8f * overcast;
+            var flare = vrComfort ? 0f : Settings.LensFlare.Value * time.lensFlare * Mathf.Lerp(0.3f, 1f, sunDown) * aboveHorizon * lit * cloudCover;
             if (flare > 0.001f)
             {
                 _flare.intensity.Override(flare);
@@ -314,8 +314,8 @@ namespace LightGreen.Systems
 
             // The vignette setting is quartered, so a value of 1 adds 0.25 to the course's own
             // intensity.
-            var courseVignette = 0.25f * Settings.Vignette.Value * vignetting;
-            var vignetteBase = Mathf.Clamp01(_courseVignette + courseVignette);
+            var settingVignette = 0.25f * Settings.Vignette.Value * vignetting;
+            var vignetteBase = Mathf.Clamp01(_courseVignette + settingVignette);
             var vignetteTarget = preset != null ? Mathf.Clamp01(preset.vignette) * presetStrength * vignetting : 0f;
             // A preset stronger than the course is built on top of it; one that isn't asks for the
             // course outright, writing lower would only hide it.
@@ -329,7 +329,7 @@ namespace LightGreen.Systems
                 _vignette.smoothness.Override(Mathf.Clamp(preset.vignetteSmoothness, 0.05f, 1f));
                 _vignette.active = true;
             }
-            else if (courseVignette > 0.001f)
+            else if (settingVignette > 0.001f)
             {
                 // Colour and smoothness overrides are released here, because a preset may have set
                 // them on an earlier frame; the raised intensity then uses whatever lies beneath.
