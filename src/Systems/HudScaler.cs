@@ -776,11 +776,11 @@ internal sealed class HudScaler
         var toScale = parent == outer ? Vector3.one : Divide(parent.lossyScale, outer.lossyScale);
         // Where this piece's position lands in the outer piece's parent space if the outer piece
         // were at its base values.
-        var size = outerHeld.BasePosition + Vector3.Scale(outerHeld.BaseScale, toInner + Vector3.Scale(toScale, position));
+        var wanted = outerHeld.BasePosition + Vector3.Scale(outerHeld.BaseScale, toInner + Vector3.Scale(toScale, position));
 
-        // Solves outerPosition + outerScale × (toInner + toScale × position) = size for position,
+        // Solves outerPosition + outerScale × (toInner + toScale × position) = wanted for position,
         // so the piece lands where the outer piece's base would have put it.
-        position = Divide(size - outerPosition - Vector3.Scale(outerScale, toInner), Vector3.Scale(outerScale, toScale));
+        position = Divide(wanted - outerPosition - Vector3.Scale(outerScale, toInner), Vector3.Scale(outerScale, toScale));
         // Multiplying by base over current scale takes the outer piece's present scaling back out.
         scale = Vector3.Scale(scale, Divide(outerHeld.BaseScale, outerScale));
     }
@@ -811,7 +811,7 @@ internal sealed class HudScaler
             var parentRect = parent.rect;
             // Halfway between the anchor corners, as a fraction of the parent's rect.
             var anchors = (rect.anchorMin + rect.anchorMax) * .5f;
-            var pivot = new Vector2(parentRect.xMin + parentRect.width * anchors.x, parentRect.yMin + parentRect.height * anchors.y);
+            var anchorPoint = new Vector2(parentRect.xMin + parentRect.width * anchors.x, parentRect.yMin + parentRect.height * anchors.y);
             // The piece's base bounds in its parent's space: for a base x of 50, scale 1, and a
             // rect from -20 to 20, the bounds run from 30 to 70.
             var xMinimum = held.BasePosition.x + held.BaseScale.x * rectRect.xMin;
@@ -821,8 +821,8 @@ internal sealed class HudScaler
             // With the parent rect running from -100 to 100 and both anchors at x 1, the anchor
             // point is 100 and clamps to 70, so the piece's right edge stays fixed.
             still = new Vector3(
-                Mathf.Clamp(pivot.x, Mathf.Min(xMinimum, xMaximum), Mathf.Max(xMinimum, xMaximum)),
-                Mathf.Clamp(pivot.y, Mathf.Min(yMinimum, yMaximum), Mathf.Max(yMinimum, yMaximum)),
+                Mathf.Clamp(anchorPoint.x, Mathf.Min(xMinimum, xMaximum), Mathf.Max(xMinimum, xMaximum)),
+                Mathf.Clamp(anchorPoint.y, Mathf.Min(yMinimum, yMaximum), Mathf.Max(yMinimum, yMaximum)),
                 held.BasePosition.z);
             return true;
         }
