@@ -64,9 +64,9 @@ namespace LightGreen.Systems
                     float rate = Time.deltaTime / OvercastSeconds;
                     // Weather arriving on a bare sky: snow and mist take the new weather's values
                     // outright while only the overcast eases up from zero.
-                    bool clearingBegan = raining && _environment.Overcast <= 0f;
+                    bool arrivingOnBareSky = raining && _environment.Overcast <= 0f;
                     overcast = Mathf.MoveTowards(_environment.Overcast, overcast, rate);
-                    if (!clearingBegan)
+                    if (!arrivingOnBareSky)
                     {
                         // Heavy clouds take the snow they were falling with: melting, not a pop.
                         snowy = Mathf.MoveTowards(_environment.Snowy, snowy, rate);
