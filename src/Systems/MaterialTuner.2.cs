@@ -216,7 +216,7 @@ namespace LightGreen.Systems
             // Everything below runs only on the frame the sweep reports finished.
             if (!_sweep.EndFrame()) return;
 
-            bool announce = false;
+            bool changed = false;
             // Terrain materials come from the active terrains rather than the renderer sweep. Only
             // those exposing _GlitterStrength are kept.
             foreach (Terrain terrain in Terrain.activeTerrains)
@@ -226,12 +226,12 @@ namespace LightGreen.Systems
                 if (!mat.HasProperty("_GlitterStrength")) continue;
                 if (!_edits.IsTracked(mat)) _edits.AdoptFloat(mat, "_GlitterStrength");
                 _terrain.Add(mat);
-                announce = true;
+                changed = true;
             }
 
             if (_sweepToon + _sweepWater > 0)
             {
-                announce = true;
+                changed = true;
                 if (_announce)
                 {
                     _announce = false;
@@ -246,7 +246,7 @@ namespace LightGreen.Systems
             }
             // Any newly found material forces the next push even when the values are unchanged, so
             // it gets tuned at once.
-            if (announce) _forceApply = true;
+            if (changed) _forceApply = true;
 
             // Warns once when a sweep's total time passes 8 ms; Forget rearms the warning.
             if (!_slowScanLogged && _sweep.TotalMs > 8d)
@@ -327,30 +327,30 @@ namespace LightGreen.Systems
         {
             if (m.HasProperty("_SpecularColor"))
             {
-                Color shade = _edits.StockColor(m, "_SpecularColor");
+                Color original = _edits.StockColor(m, "_SpecularColor");
                 // Specular is added on top of the stock value, and the stock alpha is kept.
-                Color result = shade + v.Specular;
-                result.a = shade.a;
+                Color result = original + v.Specular;
+                result.a = original.a;
                 _edits.SetColor(m, "_SpecularColor", result);
             }
 
             // The water colour is tinted toward the sun's hue by the water blend.
             if (m.HasProperty("_Color"))
             {
-                Color shade = _edits.StockColor(m, "_Color");
+                Color original = _edits.StockColor(m, "_Color");
                 // At blend 1 the colour becomes the stock colour times the sun hue; at 0 it stays
                 // stock.
-                Color result = Color.Lerp(shade, shade * v.WaterTint, v.WaterBlend);
-                result.a = shade.a;
+                Color result = Color.Lerp(original, original * v.WaterTint, v.WaterBlend);
+                result.a = original.a;
                 _edits.SetColor(m, "_Color", result);
             }
 
             // The Fresnel colour moves toward the horizon colour at half the water blend.
             if (m.HasProperty("_FresnelColor"))
             {
-                Color shade = _edits.StockColor(m, "_FresnelColor");
-                Color result = Color.Lerp(shade, v.WaterFresnel, v.WaterBlend * 0.5f);
-                result.a = shade.a;
+                Color original = _edits.StockColor(m, "_FresnelColor");
+                Color result = Color.Lerp(original, v.WaterFresnel, v.WaterBlend * 0.5f);
+                result.a = original.a;
                 _edits.SetColor(m, "_FresnelColor", result);
             }
         }
@@ -358,10 +358,10 @@ namespace LightGreen.Systems
         private void ApplyTerrain(Material m, Values v)
         {
             // Glitter strength only ever goes up from its stock value.
-            float shade = _edits.StockFloat(m, "_GlitterStrength");
+            float stock = _edits.StockFloat(m, "_GlitterStrength");
             // A stock value of 0.5 with glints 0.6 becomes 0.8. For a negative stock value the
             // product is lower, so Max keeps the stock value.
-            _edits.SetFloat(m, "_GlitterStrength", v.Glints > 0f ? Mathf.Max(shade, shade * (1f + v.Glints)) : shade);
+            _edits.SetFloat(m, "_GlitterStrength", v.Glints > 0f ? Mathf.Max(stock, stock * (1f + v.Glints)) : stock);
         }
 
         private static float Luminance(Color c) => 0.2126f * c.r + 0.7152f * c.g + 0.0722f * c.b;

@@ -19,17 +19,16 @@ internal sealed class Snow : FallingWeather
 
     internal Snow(EnvironmentController environment) : base(environment, WeatherKind.Snow, "snow")
     {
-        // The crisp atlas is made at softness 0.03. The soft one reuses NightDim, 0.35, as its
-        // softness.
+        // The crisp atlas is made at softness 0.03, the soft one at 0.35.
         _crisp = Atlas("LightGreen snowflakes", 0.03f, 17);
-        _soft = Atlas("LightGreen snowflakes (soft)", NightDim, 29);
+        _soft = Atlas("LightGreen snowflakes (soft)", 0.35f, 29);
         Layer = new ParticleLayer("LightGreen snow", new[]
         {
             new ParticleLayer.Spec
             {
                 Name = "near", Width = 14f, Height = 8f, Lift = 1.5f, Density = 0.024f,
                 Fall = 0.9f, MinSize = 0.06f, MaxSize = 0.11f, MaxScreenSize = 0.04f,
-                Alpha = 0.85f, Texture = _soft, Tiles = 2, Sway = NightDim, Spin = 0.6f,
+                Alpha = 0.85f, Texture = _soft, Tiles = 2, Sway = 0.35f, Spin = 0.6f,
             },
             new ParticleLayer.Spec
             {
