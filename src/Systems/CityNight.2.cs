@@ -245,7 +245,7 @@ internal sealed class CityNight : IFeature, IMapAware
             // example, stock (0.4, 0.4, 0.2) at level 0.5 gives g = 0.75 and (0.3, 0.3, 0.15).
             // Alpha is kept.
             var c = _edits.StockColor(m, EmissiveColor);
-            float g = 1.5f * level;
+            float g = Glow * level;
             _edits.SetColor(m, EmissiveColor,
                 new Color(c.r * g, c.g * g, c.b * g, c.a));
         }

@@ -515,18 +515,18 @@ internal sealed class CityNight : IFeature, IMapAware
                             var raw = new Vector3(bounds.center.x - pos.x, 0f, bounds.center.z - pos.z) * 2f;
                             if (raw.magnitude > 5f)
                                 raw = Vector3.zero;
-                            var souce = new Vector3(pos.x, bounds.max.y - LampGroundBrightness, pos.z)
+                            var source = new Vector3(pos.x, bounds.max.y - LampGroundBrightness, pos.z)
                                        + raw;
                             if (raw == Vector3.zero)
                             {
-                                souce = new Vector3(bounds.center.x, bounds.max.y - LampGroundBrightness, bounds.center.z);
+                                source = new Vector3(bounds.center.x, bounds.max.y - LampGroundBrightness, bounds.center.z);
                             }
 
                             // Brightness and reach grow with the drop from the light to the ground.
-                            var drop = Mathf.Max(2f, souce.y - bounds.min.y);
+                            var drop = Mathf.Max(2f, source.y - bounds.min.y);
                             _foundLamps.Add(new Lamp
                             {
-                                Position = souce,
+                                Position = source,
                                 Intensity = Mathf.Clamp(LampGroundBrightness * drop * drop, 5f, 200f),
                                 Range = Mathf.Clamp(drop * 1.8f, 8f, 30f),
                             });
