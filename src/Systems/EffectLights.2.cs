@@ -144,7 +144,7 @@ internal sealed class EffectLights : IFeature
             return;
         }
         // With the game's flashes off, flashes last longer and rise more softly.
-        bool goggles = GameFlashes.Off;
+        bool suppressed = GameFlashes.Off;
         float now = Time.time;
         // The loop runs backwards so RemoveAt never skips an entry.
         for (int i = _active.Count - 1; i >= 0; i--)
@@ -187,7 +187,7 @@ internal sealed class EffectLights : IFeature
             {
                 float age = now - e.Start;
                 // With the game's flashes off, a 0.45 s look lasts 0.675 s.
-                float seconds = goggles ? e.Look.Seconds * 1.5f : e.Look.Seconds;
+                float seconds = suppressed ? e.Look.Seconds * 1.5f : e.Look.Seconds;
                 if (age >= seconds)
                 {
                     _active.RemoveAt(i);
@@ -197,7 +197,7 @@ internal sealed class EffectLights : IFeature
                 // term is 0.309. Without flashes the peak is halved and the rise is a 0.1 s
                 // smoothstep instead of 0.03 s linear.
                 float fade = 1f - age / seconds;
-                level = goggles
+                level = suppressed
                     ? 0.5f * Mathf.SmoothStep(0f, 1f, age / 0.1f) * fade * fade
                     : Mathf.Clamp01(age / 0.03f) * fade * fade;
             }

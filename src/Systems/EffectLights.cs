@@ -719,7 +719,7 @@ namespace LightGreen.Systems
             {
                 // With flashes off (or, for VR-soft looks, in VR or with camera flashes off)
                 // the light is halved, eases in and fades over a longer time.
-                bool suppressed = GameFlashes.Off, cameraCardSuppressed = GameFlashes.CameraFlashesOff;
+                bool suppressed = GameFlashes.Off, cameraFlashesOff = GameFlashes.CameraFlashesOff;
                 // Read once per call so the VR and flash settings are the same for every entry in
                 // this pass.
                 bool vrRuntime = Vr.IsRunning;
@@ -786,7 +786,7 @@ namespace LightGreen.Systems
                         // looks also in VR or with camera flashes off; it stretches the lifetime
                         // by 1.5.
                         float age = now - a.Start;
-                        bool softened = suppressed || a.Look.VrSoft && (vrRuntime || cameraCardSuppressed);
+                        bool softened = suppressed || a.Look.VrSoft && (vrRuntime || cameraFlashesOff);
                         float limit = softened ? a.Look.Seconds * 1.5f : a.Look.Seconds;
                         if (age >= limit) { _active.RemoveAt(i); continue; }
                         float fade = 1f - age / limit;
@@ -1045,7 +1045,7 @@ namespace LightGreen.Systems
             if (info != null && info.ActiveGolfCartSeat.IsValid()) local = info.ActiveGolfCartSeat.golfCart.Vfx;
             Camera cam = GameManager.Camera;
             Vector3 camPos = cam != null ? cam.transform.position : Vector3.zero;
-            float sqrDualListenerRange = DualBeamDistance * DualBeamDistance;
+            float sqrDualBeamDistance = DualBeamDistance * DualBeamDistance;
             // Without a camera every cart gets two beams, since there is no distance to test.
             bool hasCamera = cam != null;
             for (int i = _headlights.Count - 1; i >= 0; i--)
@@ -1074,7 +1074,7 @@ namespace LightGreen.Systems
                 // For example a cart 50 units away has a squared distance of 2500, within 3600,
                 // and gets two beams; one 70 units away (4900) gets one.
                 bool dual = isLocal || !hasCamera ||
-                    (tr.position - camPos).sqrMagnitude <= sqrDualListenerRange;
+                    (tr.position - camPos).sqrMagnitude <= sqrDualBeamDistance;
                 if (dual)
                 {
                     // Pull the projector a little ahead of the lamp so light is
