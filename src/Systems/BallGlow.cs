@@ -178,7 +178,7 @@ internal sealed class BallGlow : IFeature, IMapAware
         }
 
         var balls = Balls();
-        var own = Settings.BallGlowOwnOnly.Value;
+        var ownOnly = Settings.BallGlowOwnOnly.Value;
         _thisFrame.Clear();
 
         for (var b = 0; b < balls.Count; b++)
@@ -190,7 +190,7 @@ internal sealed class BallGlow : IFeature, IMapAware
             }
 
             var isLocal = ball.Owner != null && ball.Owner.isLocalPlayer;
-            if (own && !isLocal)
+            if (ownOnly && !isLocal)
             {
                 continue;
             }

@@ -43,7 +43,7 @@ namespace LightGreen.Systems
         {
             if (!GameEvents.InHole || Weather.Current != _kind) { Restore(); return; }
 
-            float intensity = Weather.Strength;
+            float strength = Weather.Strength;
             // The wind moves at most 0.5 units per second toward its target, so a changed target
             // eases in.
             _wind = Vector2.MoveTowards(_wind, WindTarget(), Time.deltaTime * 0.5f);
@@ -60,12 +60,12 @@ namespace LightGreen.Systems
             // Checking before and after the update means the log fires only on the call that
             // starts the layer.
             bool startedIt = !Layer.Running;
-            Layer.Update(camera, intensity, color, _wind);
+            Layer.Update(camera, strength, color, _wind);
             if (startedIt && Layer.Running)
             {
-                Plugin.LogChange(_logKey, string.Format("{0}: on, strength {1:0.##}.", Name, intensity));
+                Plugin.LogChange(_logKey, string.Format("{0}: on, strength {1:0.##}.", Name, strength));
             }
-            AfterFall(camera, intensity, color);
+            AfterFall(camera, strength, color);
         }
 
         /// <summary>Work a weather does around its own particles, once they have been updated.</summary>
