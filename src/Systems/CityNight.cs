@@ -151,8 +151,8 @@ internal sealed class CityNight : IFeature, IMapAware
 
     /// <summary>
     /// Keeps _checked with its count of materials left dark, _glowing, a stored failure and the
-    /// material edits, and keeps the old lamps requested until a new walk finishes. With _scanned false, the next Update scans again and restarts the lamp
-    /// walk.
+    /// material edits, and keeps the old lamps requested until a new walk finishes. With _scanned
+    /// false, the next Update scans again and restarts the lamp walk.
     /// </summary>
     internal void Rescan()
     {
@@ -516,7 +516,7 @@ internal sealed class CityNight : IFeature, IMapAware
                             if (raw.magnitude > 5f)
                                 raw = Vector3.zero;
                             var source = new Vector3(pos.x, bounds.max.y - LampGroundBrightness, pos.z)
-                                       + raw;
+                                        + raw;
                             if (raw == Vector3.zero)
                             {
                                 source = new Vector3(bounds.center.x, bounds.max.y - LampGroundBrightness, bounds.center.z);
